@@ -63,7 +63,7 @@ static class ResourcePacks
     internal static ResourcePack[] Installed()
     {
         var packs = Path.Combine(
-            HomeInstaller.ResolveDataRoot(HomeInstaller.Locations().Installed, 0), "resource_packs");
+            HomeInstaller.ResolveDataRoot(HomeInstaller.Locations().Storage, 0), "resource_packs");
         HomeInstaller.RejectLink(packs);
         if (!Directory.Exists(packs)) return Array.Empty<ResourcePack>();
         return Directory.GetDirectories(packs).Select(folder =>
@@ -130,7 +130,7 @@ static class ResourcePacks
         var packs = Installed();
         // All target files are read and rewritten in memory before anything is written, so a parse
         // or validation failure leaves every file untouched.
-        var targets = HomeInstaller.Locations().Data.Select(path =>
+        var targets = HomeInstaller.Locations().Profiles.Select(path =>
                 HomeInstaller.ResolveDataRoot(path, 0))
             .Distinct(StringComparer.OrdinalIgnoreCase).Select(root =>
             {
@@ -139,7 +139,7 @@ static class ResourcePacks
                 var original = File.Exists(file) ? File.ReadAllText(file) : null;
                 var rewritten = Reorder(Rewrite(JsonNode.Parse(original ?? "[]")!.AsArray(), changes, packs),
                     Order());
-                return (file, original, rewritten.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+                return (file, original, rewritten: rewritten.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             }).ToArray();
         var journal = Path.Combine(Settings.Folder, "backups", "resource-packs-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(journal);

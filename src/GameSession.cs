@@ -57,7 +57,7 @@ internal static class GameSession
 				return;
 
 			HomeInstaller.Deactivate();
-			CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Profile,
+			CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Storage,
 				"resource_packs", "CoastalClientHome"));
 			if (File.Exists(StateFile)) File.Delete(StateFile);
 		}
@@ -86,7 +86,7 @@ internal static class GameSession
 				throw new IOException("Minecraft is still starting. Please wait a moment.");
 
 			HomeInstaller.Deactivate();
-			CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Profile,
+			CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Storage,
 				"resource_packs", "CoastalClientHome"));
 			if (File.Exists(StateFile)) File.Delete(StateFile);
 			var session = new State(Guid.NewGuid().ToString("N"), DateTime.UtcNow);
@@ -95,14 +95,14 @@ internal static class GameSession
 			try
 			{
 				ResourcePacks.Apply();
-				GameVideoSettings.Apply();
+				var appearance = GameplaySettings.Load();
+				PerformanceSettings.Apply(appearance.Profiles[appearance.Active]);
 				HomeInstaller.Install(true);
-				var packRoot = Path.Combine(HomeInstaller.Locations().Profile,
+				var packRoot = Path.Combine(HomeInstaller.Locations().Storage,
 					"resource_packs", "CoastalClientHome");
 				CrosshairPack.Prepare(packRoot);
 				ClientCosmetics.Refresh().GetAwaiter().GetResult();
 				CosmeticPack.Prepare(packRoot);
-				var appearance = GameplaySettings.Load();
 				HudAppearancePack.Prepare(packRoot, appearance.Profiles[appearance.Active]);
 
 				var watcher = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "CoastalClient.exe"),
@@ -238,7 +238,7 @@ internal static class GameSession
 					// Never rewrite a profile while Minecraft is running.
 					if (HomeInstaller.GameRunning()) continue;
 					int restored = HomeInstaller.Deactivate();
-					CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Profile,
+					CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Storage,
 						"resource_packs", "CoastalClientHome"));
 					// The state goes last, so a failed Deactivate keeps the token and the next
 					// attempt retries.

@@ -183,12 +183,12 @@ sealed partial class Gameplay : Window
     void PerformanceMenu()
     {
         PerformanceSettings.Normalize(Profile); var page=Page("Performance","Changes apply on your next launch through Coastal."); TextBlock notice=Copy("",13,true);
-        page.Children.Add(SoftAction("Performance Mode",()=>{PerformanceSettings.ApplyPreset(Profile,!Profile.Performance);notice.Text=Profile.Performance?"Saved; applies on next launch.":"Saved; this tweak is off.";Save();PerformanceMenu();}));
-        page.Children.Add(SoftAction("Use Minecraft settings",()=>{Profile.Performance=false;Profile.Tweaks.Clear();notice.Text="Saved; applies on next launch.";Save();PerformanceMenu();}));
+        page.Children.Add(SoftAction("Performance Mode",()=>{Profile.Performance=!Profile.Performance;if(Profile.Performance)PerformanceSettings.Preset(Profile);notice.Text=Profile.Performance?"Saved; applies on next launch.":"Saved; this tweak is off.";Save();PerformanceMenu();}));
+        page.Children.Add(SoftAction("Use Minecraft settings",()=>{Profile.Performance=false;Profile.Video.Clear();notice.Text="Saved; applies on next launch.";Save();PerformanceMenu();}));
         page.Children.Add(Copy("Performance Mode selects an 8-chunk render distance, uncapped FPS, reduced particle range, and simpler sky, leaves, lighting and menus.",13,true));
-        // A key absent from Tweaks shows as "Minecraft". Any manual choice turns Performance Mode
+        // A key absent from Video shows as "Minecraft". Any manual choice turns Performance Mode
         // off.
-        void Setting(string label,string key,params (string Label,string Value)[] choices)=>page.Children.Add(Grid(label,Choices(choices,Profile.Tweaks.GetValueOrDefault(key)??"Minecraft",value=>{Profile.Tweaks[key]=value;Profile.Performance=false;notice.Text="Saved; applies on next launch.";Save();})));
+        void Setting(string label,string key,params (string Label,string Value)[] choices)=>page.Children.Add(Grid(label,Choices(choices,Profile.Video.GetValueOrDefault(key)??"Minecraft",value=>{Profile.Video[key]=value;Profile.Performance=false;notice.Text="Saved; applies on next launch.";Save();})));
         Setting("Frame limit","gfx_max_framerate",("Uncapped","0"),("60 FPS","60"),("120 FPS","120"),("144 FPS","144"),("240 FPS","240"));
         Setting("VSync","gfx_vsync",("VSync on","1"),("VSync off","0"));
         // Values are chunks times 16; for example, 8 chunks is 128.

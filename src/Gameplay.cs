@@ -311,8 +311,8 @@ internal sealed partial class Gameplay : Window
 
     private static TextBlock Label(string text, double size = 14)
         => new() { Text = text, FontSize = size, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center };
-    private static TextBlock Copy(string text, double size = 14, bool muted = false)
-        => new() { Text = text, FontSize = size, Foreground = muted ? Muted : Ink, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+    private static TextBlock Copy(string text, double size = 14, bool subtle = false)
+        => new() { Text = text, FontSize = size, Foreground = subtle ? Muted : Ink, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
     private static Button ActionButton(string text, Action action)
     {
         var button = new Button

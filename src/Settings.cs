@@ -137,6 +137,8 @@ sealed class HudProfile
     public bool CrosshairOutline { get; set; } = true;
     public string CrosshairShape { get; set; } = "Cross";
     public string? CrosshairColor { get; set; }
+    public bool Performance { get; set; }
+    public HudProfile Clone() => JsonSerializer.Deserialize<HudProfile>(JsonSerializer.Serialize(this))!;
     /// <summary>
     /// Property initializers run before this body, so HudDefaults.Apply sees the populated
     /// defaults.

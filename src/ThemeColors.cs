@@ -5,7 +5,7 @@ internal static class ThemeColors
 {
   internal static Brush Background(HudProfile p)
   {
-    var a=(Color)ColorConverter.ConvertFromString(p.ThemeTop),b=(Color)ColorConverter.ConvertFromString(p.ThemeBottom);
+    Color a=(Color)ColorConverter.ConvertFromString(p.ThemeTop),b=(Color)ColorConverter.ConvertFromString(p.ThemeBottom);
     // Only the exact default pair, compared case-sensitively, gets the three-stop gradient.
     if(p.ThemeTop!="#7EC8F8"||p.ThemeBottom!="#91BECD")return new LinearGradientBrush(a,b,80);
     var stops=new GradientStopCollection{new GradientStop(a,0),new GradientStop(Color.FromRgb(190,226,241),.48),new GradientStop(b,1)};
