@@ -104,11 +104,11 @@ sealed partial class Gameplay : Window
         page.Children.Add(Copy("Coastal menu · Right Shift",14,true));
         void Bind(string label,int current,Action<int> apply)
         {
-            var box=new ComboBox{Width=310}; foreach(int code in new[]{0}.Concat(Keybinds.Available)) box.Items.Add(new ComboItem(code,code==0?"None":Keybinds.Name(code))); box.SelectedValue=current;
+            var box=new ComboBox{Width=310,DisplayMemberPath="Label",SelectedValuePath="Code"}; foreach(int code in new[]{0}.Concat(Keybinds.Available)) box.Items.Add(new ModuleKeyChoice(code,code==0?"None":Keybinds.Name(code))); box.SelectedValue=current;
             // SelectedValue is set above, before this handler is attached, so the starting
-            // selection does not call apply. Clashes are only listed here; unlike the feature
-            // picker, nothing is reverted.
-            box.SelectionChanged+=(_,_)=>{ if(box.SelectedValue is int code){apply(code);status.Text=string.Join("; ",Keybinds.Conflicts(Profile));}};
+            // selection does not call apply. A clashing choice is rejected and the box returns to
+            // the key that was kept.
+            box.SelectionChanged+=(_,_)=>{ if(box.SelectedValue is int code&&code!=current){int old=current;if(Keybinds.TryChange(Profile,()=>apply(code),()=>apply(old))){current=code;Save();status.Text="Saved.";}else{status.Text="That shortcut is already assigned.";box.SelectedValue=old;}}};
             page.Children.Add(new Border{Background=new SolidColorBrush(Color.FromArgb(190,28,31,38)),BorderBrush=new SolidColorBrush(Color.FromArgb(120,255,255,255)),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(8),Padding=new Thickness(10,8,10,8),Margin=new Thickness(0,0,0,10),Child=Grid(label,box)});
         }
         Bind("Stopwatch start / pause",Profile.StopwatchKey,v=>Profile.StopwatchKey=v);

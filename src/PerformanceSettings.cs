@@ -17,6 +17,7 @@ public sealed class Settings
     public bool Clicks { get; set; } = true;
     public double X { get; set; } = 30;
     public double Y { get; set; } = 100;
+    public string UpdateFeed { get; set; } = "http://localhost:8000/release.json";
     public void Save()
     {
         Directory.CreateDirectory(Folder);

@@ -1,0 +1,121 @@
+using System.IO.Compression;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Coastal.Tests;
+
+/// <summary>
+/// Tests that write Settings.Folder or Minecraft's data folder share these process-wide paths, so
+/// they run one at a time in this collection.
+/// </summary>
+[CollectionDefinition("Minecraft data")]
+public sealed class MinecraftData
+{
+    /// <summary>Minecraft's unpackaged data folder under XDG_DATA_HOME, created on first use.</summary>
+    internal static string Root
+    {
+        get
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_DATA_HOME")))
+                throw new InvalidOperationException("Run the tests with XDG_DATA_HOME and XDG_CONFIG_HOME pointed at fresh temporary folders.");
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Packages", "Microsoft.MinecraftUWP_8wekyb3d8bbwe", "LocalState", "games", "com.mojang");
+            Directory.CreateDirectory(Path.Combine(root, "minecraftpe"));
+            Directory.CreateDirectory(Settings.Folder);
+            return root;
+        }
+    }
+
+    internal static string PackList => Path.Combine(Root, "minecraftpe", "global_resource_packs.json");
+
+    internal static string[] ListedIds() =>
+        [.. JsonNode.Parse(File.ReadAllText(PackList))!.AsArray().Select(e => (string)e!["pack_id"]!)];
+}
+
+[Collection("Minecraft data")]
+public sealed class ResourcePackTests : IDisposable
+{
+    readonly string work = Directory.CreateTempSubdirectory("coastal-packs-").FullName;
+
+    public ResourcePackTests()
+    {
+        _ = MinecraftData.Root;
+        File.Delete(Path.Combine(Settings.Folder, "pack-changes.json"));
+        File.Delete(Path.Combine(Settings.Folder, "pack-order.json"));
+    }
+
+    public void Dispose() => Directory.Delete(work, true);
+
+    string Archive(string id, params string[] extra)
+    {
+        var file = Path.Combine(work, Guid.NewGuid().ToString("N") + ".mcpack");
+        using var zip = ZipFile.Open(file, ZipArchiveMode.Create);
+        using (var manifest = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+            manifest.Write(JsonSerializer.Serialize(new { header = new { uuid = id, name = "Pack", version = new[] { 1, 2, 0 } },
+                modules = new[] { new { type = "resources" } } }));
+        foreach (var name in extra)
+            using (var entry = new StreamWriter(zip.CreateEntry(name).Open())) entry.Write("x");
+        return file;
+    }
+
+    [Fact]
+    public void ImportedPacksAreEnabledAndOrderedInTheGameList()
+    {
+        File.WriteAllText(MinecraftData.PackList, """[{"pack_id":"other","unknown":17}]""");
+        var root = Path.Combine(HomeInstaller.ResolveDataRoot(HomeInstaller.Locations().Storage), "resource_packs");
+        string a = Guid.NewGuid().ToString(), b = Guid.NewGuid().ToString();
+        var imported = ResourcePacks.Import(Archive(a), root);
+        ResourcePacks.Import(Archive(b), root);
+        Assert.True(File.Exists(Path.Combine(imported.Folder, "manifest.json")));
+        Assert.Contains(ResourcePacks.Installed(), p => p.Id == b);
+
+        ResourcePacks.Set(a, true);
+        ResourcePacks.Set(b.ToUpperInvariant(), true);
+        ResourcePacks.SetOrder([b, a]);
+        ResourcePacks.Apply();
+        Assert.Equal(new[] { "other", b, a }, MinecraftData.ListedIds());
+        var list = JsonNode.Parse(File.ReadAllText(MinecraftData.PackList))!;
+        Assert.Equal("[1,2,0]", list[2]!["version"]!.ToJsonString());
+        Assert.Empty(ResourcePacks.Changes());
+        Assert.Empty(ResourcePacks.Order());
+
+        ResourcePacks.Set(a, false);
+        ResourcePacks.Apply();
+        Assert.Equal(new[] { "other", b }, MinecraftData.ListedIds());
+        Assert.Equal(17, (int)JsonNode.Parse(File.ReadAllText(MinecraftData.PackList))![0]!["unknown"]!);
+    }
+
+    [Fact]
+    public void UnsafeOrDuplicateArchivesAreRefused()
+    {
+        var root = Path.Combine(work, "resource_packs");
+        var id = Guid.NewGuid().ToString();
+        ResourcePacks.Import(Archive(id), root);
+        Assert.Throws<IOException>(() => ResourcePacks.Import(Archive(id), root));
+        Assert.Throws<IOException>(() => ResourcePacks.Import(Archive(HomeInstaller.PackId), root));
+        foreach (var entries in new[] { new[] { "../escape.txt" }, new[] { "textures/dot./a.png" }, new[] { "Textures/a.png", "textures/A.png" } })
+            Assert.Throws<InvalidDataException>(() => ResourcePacks.Import(Archive(Guid.NewGuid().ToString(), entries), root));
+        Assert.False(File.Exists(Path.Combine(work, "escape.txt")));
+        Assert.Equal(new[] { Path.Combine(root, "CoastalImported-" + id) }, Directory.GetDirectories(root));
+    }
+
+    [Fact]
+    public void AFailedApplyLeavesTheGameListAndPendingChanges()
+    {
+        var missing = Guid.NewGuid().ToString();
+        ResourcePacks.Set(missing, true);
+        foreach (var (list, error) in new[] { ("""[{"pack_id":"other"}]""", typeof(IOException)),
+            ("""[{"pack_id":"other"},{"pack_id":5}]""", typeof(InvalidDataException)) })
+        {
+            File.WriteAllText(MinecraftData.PackList, list);
+            Assert.Throws(error, ResourcePacks.Apply);
+            Assert.Equal(list, File.ReadAllText(MinecraftData.PackList));
+            Assert.True(ResourcePacks.Changes()[missing]);
+        }
+        Assert.Throws<InvalidDataException>(() => ResourcePacks.Set("not-a-pack", true));
+        Assert.Throws<InvalidDataException>(() => ResourcePacks.SetOrder([missing, missing.ToUpperInvariant()]));
+        Assert.Throws<InvalidDataException>(() => ResourcePacks.SetOrder([HomeInstaller.PackId]));
+        Assert.Empty(ResourcePacks.Order());
+    }
+}
