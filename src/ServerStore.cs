@@ -33,7 +33,7 @@ internal static class ServerStore
                 if (Read(candidate) is { } servers) return servers;
             }
             catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
-        return [new SavedServer { Name = "AlnoLio", Host = "play.bluehaven.example" }];
+        return [new SavedServer { Name = "Bluehaven", Host = "play.bluehaven.example" }];
     }
 
     static List<SavedServer>? Read(string path) =>

@@ -8,6 +8,7 @@ using Xunit;
 namespace Coastal.Tests;
 
 /// <summary>Runs the update check and download against a release feed served on loopback.</summary>
+[Collection("Minecraft data")]
 public class ClientUpdatesTests : IDisposable
 {
     static readonly byte[] Installer = "coastal installer"u8.ToArray();
