@@ -37,7 +37,7 @@ internal static class ArtworkCapes
     internal static BitmapSource Panel(string id, int frame)
     {
         var art = Find(id);
-        double t = (double)(((frame % art.Frames) + art.Frames) % art.Frames) / art.Frames, turn = 2 * Math.PI * t;
+        double turn = 2 * Math.PI * (frame % art.Frames) / art.Frames;
         var b = new byte[160 * 272 * 4];
         for (int y = 0; y < 68; y++)
         {

@@ -14,7 +14,7 @@ internal static class ClientPolish
 {
     static readonly FontFamily Font = new("Segoe UI");
     static readonly SolidColorBrush Border = Frozen(Color.FromRgb(209, 233, 253));
-    static readonly SolidColorBrush Face = Frozen(Colors.White);
+    static readonly SolidColorBrush Face = Brushes.White;
 
     internal static void Apply(FrameworkElement element)
     {

@@ -18,13 +18,13 @@ internal static class ClientUpdates
 
     internal static async Task<ClientRelease?> Check(CancellationToken token)
     {
-        var feed = Web(new Uri(Settings.Load().UpdateFeed ?? ""));
+        var feed = Web(new Uri(Settings.Load().UpdateFeed));
         var release = await Http.GetFromJsonAsync<ClientRelease>(feed, FeedOptions, token);
         if (release is not { Version: not null, Installer: not null, Sha256: not null }) throw new JsonException("The release feed is incomplete.");
         if (!Version.TryParse(release.Version, out var offered)) throw new FormatException("The release feed's version is not valid: " + release.Version);
         // A relative installer address is read against the feed's own address.
-        release = release with { Notes = release.Notes ?? "", Installer = Web(new Uri(feed, release.Installer)).AbsoluteUri };
-        return Normal(offered) > Normal(typeof(ClientUpdates).Assembly.GetName().Version!) ? release : null;
+        release = release with { Installer = Web(new Uri(feed, release.Installer)).AbsoluteUri };
+        return offered > typeof(ClientUpdates).Assembly.GetName().Version ? release : null;
     }
 
     internal static async Task<string> Download(ClientRelease release, CancellationToken token)
@@ -38,10 +38,9 @@ internal static class ClientUpdates
         {
             response.EnsureSuccessStatusCode();
             await using var source = await response.Content.ReadAsStreamAsync(token);
-            await using var file = File.Create(installer + ".part");
+            await using var file = File.Create(installer);
             await source.CopyToAsync(file, token);
         }
-        File.Move(installer + ".part", installer, true);
         Verify(installer, release);
         return installer;
     }
@@ -59,13 +58,10 @@ internal static class ClientUpdates
     {
         byte[] actual;
         using (var file = File.OpenRead(installer)) actual = SHA256.HashData(file);
-        if (CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(release.Sha256.Trim()))) return;
+        if (CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(release.Sha256))) return;
         File.Delete(installer);
         throw new CryptographicException("The downloaded installer does not match the release's SHA-256.");
     }
 
     static Uri Web(Uri address) => address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps ? address : throw new FormatException("Not an http or https address: " + address);
-
-    /// <summary>Missing parts count as 0, so "0.3.1" equals this assembly's 0.3.1.0.</summary>
-    static Version Normal(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
 }

@@ -30,7 +30,6 @@ internal static class CrosshairPack
                     originals[name] = File.ReadAllText(path);
                 }
             }
-            Directory.CreateDirectory(packRoot);
             File.WriteAllText(saved, originals.ToJsonString());
         }
         var hud = JavaAppearance.Original(packRoot, "hud_screen.json");

@@ -16,12 +16,6 @@ sealed partial class FrameMonitor
         string name = sessionName = $"CoastalFrames_{targetPid}_{++attempt}";
         lock (gate) { durationColumn = -1; loggedFirst = false; }
         startedAt = Environment.TickCount64;
-        if (!File.Exists(tool))
-        {
-            status = "Frame capture tool not installed";
-            if (attempt == 1) Log("PresentMon.exe not found in " + AppContext.BaseDirectory);
-            return;
-        }
         var process = new Process
         {
             StartInfo = new ProcessStartInfo(tool,

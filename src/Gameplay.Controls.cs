@@ -65,10 +65,10 @@ sealed partial class Gameplay
     }
 
     /// <summary>Lays the window's content out at the window's size and writes it to folder/name.png.</summary>
-    private static void Capture(string name, Window window, string folder)
+    private static void Capture(string name, Gameplay window, string folder)
     {
-        if (window.Content is not FrameworkElement content) return;
-        var size = new Size(double.IsNaN(window.Width) ? window.ActualWidth : window.Width, double.IsNaN(window.Height) ? window.ActualHeight : window.Height);
+        var content = window.root;
+        var size = new Size(window.Width, window.Height);
         void Layout()
         {
             content.Measure(size);
@@ -77,7 +77,8 @@ sealed partial class Gameplay
         }
         Layout();
         // Widgets are placed from the laid-out size, then laid out again at their new places.
-        if (window is Gameplay gameplay) { gameplay.PositionWidgets(); Layout(); }
+        window.PositionWidgets();
+        Layout();
         var bitmap = new RenderTargetBitmap((int)Math.Ceiling(size.Width), (int)Math.Ceiling(size.Height), 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(content);
         var encoder = new PngBitmapEncoder();
@@ -90,7 +91,7 @@ sealed partial class Gameplay
     /// Adds a labelled slider to panel. Each change goes through changed, is saved and applied to
     /// the HUD at once.
     /// </summary>
-    private Slider Slider(Panel panel, string label, double min, double max, double value, Action<double> changed)
+    private void Slider(Panel panel, string label, double min, double max, double value, Action<double> changed)
     {
         var caption = Copy("", 14);
         caption.Margin = new Thickness(0, 4, 0, 2);
@@ -106,7 +107,6 @@ sealed partial class Gameplay
         };
         panel.Children.Add(caption);
         panel.Children.Add(slider);
-        return slider;
     }
 
     /// <summary>A row with the label on the left and the control on the right.</summary>
@@ -182,22 +182,8 @@ sealed partial class Gameplay
 
     /// <summary>Buttons showing each Label; the one whose Value is current is highlighted, and a click passes its Value.</summary>
     private static WrapPanel Choices((string Label, string Value)[] options, string current, Action<string> changed)
-    {
-        var row = new WrapPanel { Margin = new Thickness(0, 0, 0, 10) };
-        foreach (var (label, value) in options)
-        {
-            var button = SoftAction(label, () =>
-            {
-                foreach (Button child in row.Children)
-                    child.Background = Equals(child.Tag, value) ? new SolidColorBrush(Color.FromRgb(202, 232, 253)) : Porcelain;
-                changed(value);
-            });
-            button.Tag = value; button.Padding = new Thickness(14, 8, 14, 8); button.FontSize = 13;
-            if (value == current) button.Background = new SolidColorBrush(Color.FromRgb(202, 232, 253));
-            row.Children.Add(button);
-        }
-        return row;
-    }
+        => Choices([.. options.Select(option => option.Label)], options.FirstOrDefault(option => option.Value == current).Label ?? "",
+            label => changed(options.First(option => option.Label == label).Value));
 
     /// <summary>Minutes, seconds and tenths under an hour ("01:05.2"); hours, minutes and seconds from an hour ("02:00:00").</summary>
     private static string ClockText(TimeSpan time) => time.TotalHours >= 1

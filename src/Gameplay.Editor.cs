@@ -16,8 +16,6 @@ sealed partial class Gameplay
         if (menuOpen) CloseMenu(false);
         editing = true;
         if (selected is null || selected == "Crosshair" || !widgets.ContainsKey(selected)) selected = "Keystrokes";
-        if (editGuide is not null) root.Children.Remove(editGuide);
-        if (editBar is not null) root.Children.Remove(editBar);
         editGuide = new Border
         {
             Child = Label("Select a widget and drag it · Esc or Right Shift returns to Minecraft", 14),
@@ -40,7 +38,7 @@ sealed partial class Gameplay
     /// <summary>Leaves the editor, saving the layout; with toMenu the Coastal menu opens again.</summary>
     private void FinishEdit(bool toMenu)
     {
-        if (dragged is not null) EndDrag();
+        EndDrag();
         editing = false;
         if (editGuide is not null) root.Children.Remove(editGuide);
         if (editBar is not null) root.Children.Remove(editBar);

@@ -95,9 +95,10 @@ sealed partial class Gameplay
             // In the editor a widget without a background still needs one that takes the mouse.
             frame.Background = WidgetBackground(name) ? SoftBackground : editing ? Brushes.Transparent : null;
             frame.BorderBrush = !editing ? null : name == selected ? Brushes.White : EditOutline;
-            TextElement.SetForeground(frame, WidgetAccent(name));
+            var accent = WidgetAccent(name);
+            TextElement.SetForeground(frame, accent);
             // Text the world readouts colour themselves takes the new accent at once too.
-            if (frame.Child is TextBlock text) text.Foreground = WidgetAccent(name);
+            if (frame.Child is TextBlock text) text.Foreground = accent;
             TextElement.SetFontFamily(frame, LocalFonts.Resolve(item));
         }
         watermarkText.Text = Profile.WatermarkText;
@@ -141,15 +142,9 @@ sealed partial class Gameplay
         }
         catch (InvalidOperationException) { memoryText.Text = "Memory · unavailable"; }
         clockText.Text = DateTime.Now.ToString("t");
-        arrayListText.Text = string.Join("\n", ModuleCatalog.All.Where(module => module.Name != "ArrayList" && ModuleActive(module)).Select(module => module.Name));
-    }
-
-    /// <summary>Whether a module is on and the play mode lets it run.</summary>
-    private bool ModuleActive(ModuleDefinition module)
-    {
-        if (module.IsHud) return ModuleEnabled(module.Name);
-        if (!PlayModes.Allows(Profile, module.Name)) return false;
-        return CameraFeature(module.Name) ? CameraEnabled(module.Name) : module.Name == "Quick swap" && Profile.QuickSwapEnabled;
+        // A feature is listed when its card's switch is on and the play mode lets it run.
+        arrayListText.Text = string.Join("\n", ModuleCatalog.All.Where(module => module.Name != "ArrayList" && PlayModes.Allows(Profile, module.Name)
+            && FeatureState(module.Name) == true).Select(module => module.Name));
     }
 
     private void TickExpansion(bool playing)
@@ -178,8 +173,8 @@ sealed partial class Gameplay
             pingText.Text = Profile.PingHost + " · …";
             nextPing = 0;
         }
+        // QueryPing sets pingRequest at once and, when it ends, schedules the next query.
         if (pingRequest is not null || now < nextPing) return;
-        nextPing = now + 5000;
         QueryPing(Profile.PingHost, Profile.PingPort, endpoint);
     }
 
@@ -191,7 +186,7 @@ sealed partial class Gameplay
     private void HandleModuleKey(int vk, bool down, bool playing)
     {
         if (!down) { heldModuleKeys.Remove(vk); return; }
-        if (!heldModuleKeys.Add(vk) || !playing || menuOpen || editing || vk == 0) return;
+        if (!heldModuleKeys.Add(vk) || !playing || menuOpen || editing) return;
         var items = Profile.Items.Values.Where(item => item.Keybind == vk).ToArray();
         foreach (var item in items) item.Enabled = !item.Enabled;
         if (items.Length > 0) { Save(); ApplyProfile(); }

@@ -15,7 +15,6 @@ sealed partial class Gameplay
     /// </summary>
     private void OpenMenu()
     {
-        keyRows = null;
         ModulePreferences.Normalize(Profile);
         var cards = new WrapPanel();
         var search = new TextBox { Padding = new Thickness(12, 9, 12, 9), MaxLength = 100, ToolTip = "Search features", Margin = new Thickness(0, 0, 12, 10) };
@@ -131,7 +130,8 @@ sealed partial class Gameplay
             case "Java chat": Profile.JavaChat = on; break;
             case "Hotbar": Profile.HotbarCustom = on; break;
             case "Potion icons": Profile.PotionCustom = on; break;
-            case "Discord": config.DiscordPresence = on; if (!previewMode) presence.SetEnabled(on); break;
+            // The tick passes the new setting to the presence.
+            case "Discord": config.DiscordPresence = on; break;
             default: Profile.Items[name].Enabled = on; break;
         }
         Save();
@@ -145,7 +145,7 @@ sealed partial class Gameplay
     private void ShowMenuPage(UIElement page, string back)
     {
         var top = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
-        var backButton = SoftAction("← " + back, () => { if (back == "Features") OpenMenu(); else OpenFeatureSettings(back); });
+        var backButton = SoftAction("← " + back, OpenMenu);
         DockPanel.SetDock(backButton, Dock.Left);
         top.Children.Add(backButton);
         var mark = Wordmark(24);
@@ -203,7 +203,6 @@ sealed partial class Gameplay
         if (menu is not null) root.Children.Remove(menu);
         menu = null;
         menuOpen = false;
-        keyRows = null;
         capturingKey = false;
         if (returnToGame && !editing) SetInteractive(false);
     }

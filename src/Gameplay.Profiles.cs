@@ -27,17 +27,16 @@ sealed partial class Gameplay
         // Choosing a slot resets its game key to that slot's number key. The two slots must differ.
         void Slot(ComboBox box, ComboBox key, Func<int> slot, Func<int> other, Action<int, int> set, Func<int> gameKey)
         {
-            bool reverting = false;
             box.SelectionChanged += (_, _) =>
             {
-                if (reverting || box.SelectedItem is not int chosen || chosen == slot()) return;
+                if (box.SelectedItem is not int chosen || chosen == slot()) return;
                 int previous = slot(), previousKey = gameKey();
                 if (chosen != other() && Keybinds.TryChange(Profile, () => set(chosen, QuickSwapKeys.ForSlot(chosen)), () => set(previous, previousKey)))
                 {
                     Save(); status.Text = ""; key.SelectedItem = Keybinds.Name(gameKey());
                     return;
                 }
-                reverting = true; box.SelectedItem = previous; reverting = false;
+                box.SelectedItem = previous;
                 status.Text = chosen == other() ? "Choose two different slots." : "That slot's key is the quick swap shortcut.";
             };
         }
@@ -191,7 +190,6 @@ sealed partial class Gameplay
             if (dialog.ShowDialog() != true) return;
             try
             {
-                if (new FileInfo(dialog.FileName).Length > 1024 * 1024) throw new IOException("Please choose a backup file under 1 MB.");
                 var backup = ProfileSharing.ImportAll(File.ReadAllText(dialog.FileName), NormalizeImport);
                 // Every backed-up profile is added; a name already in use gets a number.
                 if (!await MayAddProfiles(backup.Profiles.Count)) return;

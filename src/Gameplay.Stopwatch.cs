@@ -88,13 +88,12 @@ sealed partial class Gameplay
         if (allowNone) codes["None"] = 0;
         foreach (int code in Keybinds.Available) codes.TryAdd(Keybinds.Name(code), code);
         var box = new ComboBox { ItemsSource = codes.Keys.ToArray(), SelectedItem = Keybinds.Name(get()), Margin = new(0, 0, 0, 12) };
-        bool reverting = false;
         box.SelectionChanged += (_, _) =>
         {
-            if (reverting || box.SelectedItem is not string name || codes[name] == get()) return;
+            if (box.SelectedItem is not string name || codes[name] == get()) return;
             int previous = get(), code = codes[name];
             if (Keybinds.TryChange(Profile, () => set(code), () => set(previous))) { Save(); status.Text = ""; return; }
-            reverting = true; box.SelectedItem = Keybinds.Name(previous); reverting = false;
+            box.SelectedItem = Keybinds.Name(previous);
             status.Text = "That key is already assigned.";
         };
         return box;

@@ -7,13 +7,23 @@ sealed partial class Gameplay
 {
     /// <summary>
     /// Saved locations for the selected world/server group. Each change is saved as one
-    /// transaction and the page is then rebuilt to show it.
+    /// transaction, as TrackDeath saves (a failed save restores the profiles and shows why), and
+    /// the page is then rebuilt to show it.
     /// </summary>
     private void WaypointMenu()
     {
         var page = Page("Saved locations", "Choose the world or server group, save positions and navigate to them.");
         var status = Copy("", 13, subtle: true);
-        void Change(Action change) { if (SaveWaypoints(change, status)) WaypointMenu(); }
+        void Change(Action change)
+        {
+            try { ProfileSharing.Transaction(config, change, () => { if (!previewMode) config.Save(); }); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                status.Text = "Waypoints could not be saved: " + error.Message;
+                return;
+            }
+            WaypointMenu();
+        }
         void UseGroup(string group)
         {
             group = group.Trim();
@@ -44,7 +54,7 @@ sealed partial class Gameplay
             if (worldState is not { InWorld: true } world) { status.Text = "Join a world to save your position."; return; }
             var label = name.Text.Trim();
             if (label.Length == 0) label = "Waypoint " + (Profile.Waypoints.Count(p => p.Group == Profile.WaypointGroup) + 1);
-            AddWaypoint(new Waypoint { Name = label, Group = Profile.WaypointGroup, X = world.X, Y = world.Y, Z = world.Z, Dimension = world.Dimension }, status);
+            AddWaypoint(new Waypoint { Name = label, Group = Profile.WaypointGroup, X = world.X, Y = world.Y, Z = world.Z, Dimension = world.Dimension });
         }));
         page.Children.Add(status);
 
@@ -56,7 +66,7 @@ sealed partial class Gameplay
             page.Children.Add(Copy($"{Math.Floor(death.X):0} {Math.Floor(death.Y):0} {Math.Floor(death.Z):0} · {death.Dimension}", 14, subtle: false));
             var actions = new WrapPanel();
             actions.Children.Add(SoftAction("Save death as waypoint", () => AddWaypoint(new Waypoint
-                { Name = "Last death", Group = death.Group, X = death.X, Y = death.Y, Z = death.Z, Dimension = death.Dimension }, status)));
+                { Name = "Last death", Group = death.Group, X = death.X, Y = death.Y, Z = death.Z, Dimension = death.Dimension })));
             actions.Children.Add(SoftAction("Clear death location", () => Change(() => Profile.DeathLocations.RemoveAll(p => p.Group == Profile.WaypointGroup))));
             page.Children.Add(actions);
         }
@@ -85,29 +95,12 @@ sealed partial class Gameplay
         page.Children.Add(Copy("Groups are chosen by you; Coastal does not detect which world you are in.", 12, subtle: true));
         ShowMenuPage(new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden }, "Features");
 
-        void AddWaypoint(Waypoint point, TextBlock message)
+        void AddWaypoint(Waypoint point)
         {
-            if (!WaypointMath.Valid(point)) { message.Text = "This position cannot be saved."; return; }
-            if (Profile.Waypoints.Count >= 100) { message.Text = "Up to 100 waypoints are kept. Remove one first."; return; }
+            if (!WaypointMath.Valid(point)) { status.Text = "This position cannot be saved."; return; }
+            if (Profile.Waypoints.Count >= 100) { status.Text = "Up to 100 waypoints are kept. Remove one first."; return; }
             // A new waypoint becomes the navigation target.
             Change(() => { Profile.Waypoints.Add(point); Profile.ActiveWaypoint = point.Id; });
-        }
-    }
-
-    /// <summary>
-    /// Saves as TrackDeath does: a failed save restores the profiles and shows why.
-    /// </summary>
-    private bool SaveWaypoints(Action change, TextBlock status)
-    {
-        try
-        {
-            ProfileSharing.Transaction(config, change, () => { if (!previewMode) config.Save(); });
-            return true;
-        }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
-        {
-            status.Text = "Waypoints could not be saved: " + error.Message;
-            return false;
         }
     }
 

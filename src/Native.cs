@@ -29,7 +29,6 @@ internal sealed class KeyHolder
     {
         if (virtualKey == held) return;
         Release();
-        if (virtualKey is < 1 or > 254) return;
         if (Send(virtualKey, false)) held = virtualKey;
     }
 

@@ -39,12 +39,12 @@ internal sealed class Overlay : Window
         SizeToContent = SizeToContent.WidthAndHeight; WindowStartupLocation = WindowStartupLocation.Manual;
         Left = settings.X; Top = settings.Y;
         // W above A S D, in the game's default layout.
-        foreach (var row in new[] { new[] { (0x57, "W") }, new[] { (0x41, "A"), (0x53, "S"), (0x44, "D") } })
+        foreach (var row in new[] { new[] { 0x57 }, new[] { 0x41, 0x53, 0x44 } })
         {
             var line = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
-            foreach (var (key, name) in row)
+            foreach (var key in row)
             {
-                var text = Label(name);
+                var text = Label(Keybinds.Name(key));
                 var box = new Border { Width = 36, Height = 36, Margin = new Thickness(2), CornerRadius = new CornerRadius(4), Background = Idle, Child = text };
                 keys.Add((key, box, text)); line.Children.Add(box);
             }

@@ -9,12 +9,12 @@ internal static class QuickSwapKeys
     internal static bool Valid(int gameKey) => gameKey != 0 && Keybinds.Valid(gameKey);
 
     /// <summary>The number-row key for hotbar slot 1..9: slot 3 is '3' (51).</summary>
-    internal static int ForSlot(int slot) => slot is >= 1 and <= 9 ? '0' + slot : throw new ArgumentOutOfRangeException(nameof(slot));
+    internal static int ForSlot(int slot) => '0' + slot;
 
     internal static void Check()
     {
         for (int slot = 1; slot <= 9; slot++)
-            if (ForSlot(slot) != 0x30 + slot || !Valid(ForSlot(slot))) throw new InvalidOperationException($"Slot {slot} has no usable default game key.");
+            if (!Valid(ForSlot(slot))) throw new InvalidOperationException($"Slot {slot} has no usable default game key.");
         // Unassigned, a mouse button, the menu key and codes outside 1..254 are refused.
         if (new[] { 0, 1, 161, 255, -1 }.Any(Valid)) throw new InvalidOperationException("Invalid quick-swap game key accepted.");
         var profile = new HudProfile { QuickSwapGameKeyA = 0, QuickSwapGameKeyB = 0x5A };

@@ -80,9 +80,7 @@ internal sealed class ServerPage : UserControl, IDisposable
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             buttons.Children.Add(Command(server.Favorite ? "Unfavorite" : "Favorite", () => { server.Favorite = !server.Favorite; if (!Persist(servers)) server.Favorite = !server.Favorite; }));
             buttons.Children.Add(Command("Check ping", () => _ = CheckPing(server, ping)));
-            Button join = Command("Join", () => { });
-            join.Click += async (_, _) => await Join(server, join);
-            buttons.Children.Add(join);
+            buttons.Children.Add(Command("Join", () => _ = Join(server)));
             buttons.Children.Add(Command("Remove", () => { pings.Remove(server); Persist(servers.Where(s => s != server).ToList()); }));
             var row = new DockPanel { Margin = new(0, 6, 0, 6) };
             DockPanel.SetDock(buttons, Dock.Right);
@@ -106,11 +104,11 @@ internal sealed class ServerPage : UserControl, IDisposable
         text.Text = result;
     }
 
-    async Task Join(SavedServer server, Button button)
+    async Task Join(SavedServer server)
     {
         if (joining) return;
         if (!server.Valid) { status.Text = "This server's address or port can't be joined."; return; }
-        joining = true; button.IsEnabled = false;
+        joining = true;
         var token = pending.Token;
         try
         {
@@ -123,7 +121,7 @@ internal sealed class ServerPage : UserControl, IDisposable
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
         catch (Exception ex) { status.Text = "Could not join " + server.Name + ": " + ex.Message; }
-        finally { joining = false; button.IsEnabled = true; }
+        finally { joining = false; }
     }
 
     /// <summary>Waits for the game's window, then until HomeScreenDelay has passed since the game started.</summary>

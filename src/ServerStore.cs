@@ -37,14 +37,14 @@ internal static class ServerStore
     }
 
     static List<SavedServer>? Read(string path) =>
-        JsonSerializer.Deserialize<List<SavedServer?>>(File.ReadAllText(path), Storage.JsonOptions)?.OfType<SavedServer>().ToList();
+        JsonSerializer.Deserialize<List<SavedServer>>(File.ReadAllText(path), Storage.JsonOptions);
 
     /// <exception cref="IOException">Two entries share a host and port, or the file cannot be written.</exception>
     internal static void Save(string path, IReadOnlyList<SavedServer> servers)
     {
         if (servers.GroupBy(s => (s.Host.Trim().ToLowerInvariant(), s.Port)).Any(g => g.Count() > 1))
             throw new IOException("This server is already in the list.");
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(servers, Storage.JsonOptions));
         // A corrupt current file never replaces a good backup.
         try { if (Read(path) is not null) File.Copy(path, path + ".bak", true); }

@@ -22,7 +22,7 @@ internal static class LocalFonts
     internal static FontFamily Resolve(HudItem item)
     {
         if (item.Font == "Mono") return new FontFamily("Consolas");
-        if (item.Font == "Imported" && item.ImportedFont is { Length: > 0 } name && Path.GetFileName(name) == name)
+        if (item.Font == "Imported" && item.ImportedFont is { Length: > 0 } name)
         {
             var file = Path.Combine(Folder, name);
             if (File.Exists(file) && Fonts.GetFontFamilies(new Uri(file)).FirstOrDefault() is { } imported) return imported;

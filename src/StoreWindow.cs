@@ -71,13 +71,8 @@ internal sealed class StoreWindow : UserControl, IDisposable
             e.Cancel = true;
             Notice("Coastal opens only the store and its checkout here. Some payment authentication may require a browser.");
         };
-        // Links that ask for a new window open in the store view when allowed, and nowhere otherwise.
-        web.CoreWebView2.NewWindowRequested += (_, e) =>
-        {
-            e.Handled = true;
-            if (Allowed(e.Uri)) web.CoreWebView2.Navigate(e.Uri);
-            else Notice("Coastal opens only the store and its checkout here. Some payment authentication may require a browser.");
-        };
+        // Links that ask for a new window open in the store view, so NavigationStarting checks them too.
+        web.CoreWebView2.NewWindowRequested += (_, e) => { e.Handled = true; web.CoreWebView2.Navigate(e.Uri); };
         web.CoreWebView2.Navigate(StoreAddress);
     }
 
@@ -92,7 +87,7 @@ internal sealed class StoreWindow : UserControl, IDisposable
             RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.NearestNeighbor);
             var card = new StackPanel { Margin = new(0, 0, 0, 14) };
             card.Children.Add(image);
-            card.Children.Add(new TextBlock { Text = Title(id), FontWeight = FontWeights.SemiBold, Margin = new(0, 4, 0, 0) });
+            card.Children.Add(new TextBlock { Text = WorldMetrics.ItemName(id[4..].Replace('-', '_')), FontWeight = FontWeights.SemiBold, Margin = new(0, 4, 0, 0) });
             card.Children.Add(new TextBlock { Text = ClientCosmetics.AccessLabel(id) + " · " + ClientCosmetics.Price(id), Foreground = new SolidColorBrush(Color.FromRgb(54, 95, 122)) });
             capes.Children.Add(card);
             _ = LoadPreview(id, image);
@@ -108,13 +103,6 @@ internal sealed class StoreWindow : UserControl, IDisposable
         image.Source = frames[0];
         previews.Add((image, frames));
         if (!animation.IsEnabled) animation.Start();
-    }
-
-    /// <summary>"art-space-7" reads "Space 7".</summary>
-    static string Title(string id)
-    {
-        var words = (id.StartsWith("art-", StringComparison.Ordinal) ? id[4..] : id).Split('-', StringSplitOptions.RemoveEmptyEntries);
-        return string.Join(' ', words.Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
     }
 
     void Notice(string text) { status.Text = text; status.Visibility = Visibility.Visible; }

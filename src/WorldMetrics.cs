@@ -19,7 +19,7 @@ internal static class WorldMetrics
         "Wind Charged", "Weaving", "Oozing", "Infested", "Raid Omen"];
 
     /// <summary>Minecraft yaw: 0 faces south, 90 west, 180 north, 270 (or -90) east.</summary>
-    internal static string Facing(double yaw) => double.IsFinite(yaw) ? Directions[(int)Math.Round((yaw % 360 + 360) % 360 / 90) % 4] : "—";
+    internal static string Facing(double yaw) => Directions[(int)Math.Round((yaw % 360 + 360) % 360 / 90) % 4];
 
     static bool Comparable(Snapshot? previous, Snapshot current) =>
         previous is { InWorld: true } && current.InWorld && previous.Dimension == current.Dimension;
@@ -31,8 +31,8 @@ internal static class WorldMetrics
     internal static bool Moved(Snapshot? previous, Snapshot current, double seconds)
     {
         if (!Comparable(previous, current)) return false;
-        double distance = Distance(previous!, current), window = double.IsFinite(seconds) ? Math.Clamp(seconds, .05, MaxGap) : .05;
-        return distance >= Threshold - 1e-9 && distance <= MaxSpeed * window;
+        double distance = Distance(previous!, current);
+        return distance >= Threshold - 1e-9 && distance <= MaxSpeed * Math.Clamp(seconds, .05, MaxGap);
     }
 
     /// <summary>Horizontal blocks per second, or null across a gap, a teleport or a dimension change.</summary>

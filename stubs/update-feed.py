@@ -3,8 +3,8 @@
 
 Writes the release feed that ClientUpdates reads, for one installer file:
   {"version": "0.3.2", "notes": "...", "installer": "CoastalClientSetup.exe", "sha256": "<hex>"}
-The feed is written as release.json beside the installer (or to --out), with the installer named
-relative to the feed. Serve that folder with any static HTTP server, for example
+The feed is written as release.json beside the installer, with the installer named relative to
+the feed. Serve that folder with any static HTTP server, for example
   python3 -m http.server 8000 --directory FOLDER
 which matches the launcher's default UpdateFeed setting, http://localhost:8000/release.json.
 """
@@ -14,17 +14,12 @@ parser = argparse.ArgumentParser(description="Write the Coastal Client release f
 parser.add_argument("installer", help="installer file to offer")
 parser.add_argument("version", help="release version, e.g. 0.3.2")
 parser.add_argument("--notes", default="", help="release notes shown before the download")
-parser.add_argument("--url", help="installer address, if it is not served beside the feed")
-parser.add_argument("--out", help="feed file to write (default: release.json beside the installer)")
 args = parser.parse_args()
 
-digest = hashlib.sha256()
 with open(args.installer, "rb") as file:
-    for block in iter(lambda: file.read(1 << 20), b""):
-        digest.update(block)
-out = args.out or os.path.join(os.path.dirname(os.path.abspath(args.installer)), "release.json")
-feed = {"version": args.version, "notes": args.notes,
-        "installer": args.url or os.path.basename(args.installer), "sha256": digest.hexdigest()}
+    digest = hashlib.sha256(file.read()).hexdigest()
+out = os.path.join(os.path.dirname(os.path.abspath(args.installer)), "release.json")
+feed = {"version": args.version, "notes": args.notes, "installer": os.path.basename(args.installer), "sha256": digest}
 with open(out, "w", encoding="utf-8") as file:
     json.dump(feed, file, indent=2)
 print("Wrote", out)
