@@ -9,29 +9,59 @@ namespace Coastal.Tests;
 
 /// <summary>Runs the update check and download against a release feed served on loopback.</summary>
 [Collection("Minecraft data")]
-public class ClientUpdatesTests : IDisposable
+public class ClientUpdatesTests
 {
-    static readonly byte[] Installer = "coastal installer"u8.ToArray();
-    readonly ConcurrentDictionary<string, byte[]> files = new();
-    readonly HttpListener listener = new();
-
-    public ClientUpdatesTests()
+    [Fact]
+    public async Task OnlyANewerReleaseIsOfferedAndOnlyItsOwnInstallerIsKept()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        listener.Prefixes.Add(address);
-        listener.Start();
-        _ = Serve();
+        var installer = "coastal installer"u8.ToArray();
+        var files = new ConcurrentDictionary<string, byte[]>();
+        using var listener = Listen(out var address);
+        _ = Serve(listener, files);
         // The feed address comes from the launcher's settings, as in the program.
         new Settings { UpdateFeed = address + "release.json" }.Save();
-        files["setup/CoastalClientSetup.exe"] = Installer;
+        files["setup/CoastalClientSetup.exe"] = installer;
+        void Feed(string version) => files["release.json"] = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            version, notes = "Fixes", installer = "setup/CoastalClientSetup.exe", sha256 = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant()
+        });
+
+        Feed("0.3.1");
+        Assert.Null(await ClientUpdates.Check(CancellationToken.None));
+        Feed("0.3.2");
+        var release = await ClientUpdates.Check(CancellationToken.None);
+        Assert.NotNull(release);
+        Assert.Equal(("0.3.2", "Fixes"), (release.Version, release.Notes));
+        var downloaded = await ClientUpdates.Download(release, CancellationToken.None);
+        Assert.Equal(installer, File.ReadAllBytes(downloaded));
+
+        // A download whose hash differs from the feed's is refused and removed.
+        files["setup/CoastalClientSetup.exe"] = "another installer"u8.ToArray();
+        await Assert.ThrowsAsync<CryptographicException>(() => ClientUpdates.Download(release, CancellationToken.None));
+        Assert.False(File.Exists(downloaded));
     }
 
-    public void Dispose() => listener.Close();
+    /// <summary>HttpListener cannot take port 0, so it takes a free port found just before, again if another process took it first.</summary>
+    static HttpListener Listen(out string address)
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(address);
+            try
+            {
+                listener.Start();
+                return listener;
+            }
+            catch (HttpListenerException) when (attempt < 5) { listener.Close(); }
+        }
+    }
 
-    async Task Serve()
+    static async Task Serve(HttpListener listener, ConcurrentDictionary<string, byte[]> files)
     {
         while (true)
         {
@@ -42,32 +72,5 @@ public class ClientUpdatesTests : IDisposable
             else context.Response.StatusCode = 404;
             context.Response.Close();
         }
-    }
-
-    void Feed(string version, byte[] hashed) => files["release.json"] = JsonSerializer.SerializeToUtf8Bytes(new
-    {
-        version, notes = "Fixes", installer = "setup/CoastalClientSetup.exe", sha256 = Convert.ToHexString(SHA256.HashData(hashed)).ToLowerInvariant()
-    });
-
-    [Fact]
-    public async Task OnlyANewerReleaseIsOfferedAndItsInstallerIsDownloaded()
-    {
-        Feed("0.3.1", Installer);
-        Assert.Null(await ClientUpdates.Check(CancellationToken.None));
-        Feed("0.3.2", Installer);
-        var release = await ClientUpdates.Check(CancellationToken.None);
-        Assert.NotNull(release);
-        Assert.Equal(("0.3.2", "Fixes"), (release.Version, release.Notes));
-        Assert.Equal(Installer, File.ReadAllBytes(await ClientUpdates.Download(release, CancellationToken.None)));
-    }
-
-    [Fact]
-    public async Task AnInstallerWithAnotherHashIsRefusedAndRemoved()
-    {
-        Feed("0.4.0", "another installer"u8.ToArray());
-        var release = await ClientUpdates.Check(CancellationToken.None);
-        Assert.NotNull(release);
-        await Assert.ThrowsAsync<CryptographicException>(() => ClientUpdates.Download(release, CancellationToken.None));
-        Assert.False(File.Exists(Path.Combine(Settings.Folder, "updates", "CoastalClientSetup.exe")));
     }
 }

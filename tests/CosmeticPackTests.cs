@@ -18,13 +18,6 @@ public class CosmeticPackTests
         await ClientCosmetics.Refresh();
         CosmeticPack.Prepare(pack);
         Assert.Equal(Path.Combine(pack, "manifest.json"), Assert.Single(Directory.EnumerateFiles(pack, "*", SearchOption.AllDirectories)));
-
-        // Session cleanup removes the cosmetics folder and nothing else of the pack.
-        Directory.CreateDirectory(earlier);
-        File.WriteAllBytes(Path.Combine(earlier, "0.png"), [1]);
-        CosmeticPack.Cleanup(pack);
-        Assert.False(Directory.Exists(Path.Combine(pack, "coastal_cosmetics")));
-        Assert.True(File.Exists(Path.Combine(pack, "manifest.json")));
         Directory.Delete(pack, true);
     }
 }

@@ -3,6 +3,8 @@ using Xunit;
 
 namespace Coastal.Tests;
 
+// The monitor logs its first frame to Settings.Folder.
+[Collection("Minecraft data")]
 public class FrameMonitorTests
 {
     [Fact]

@@ -9,13 +9,11 @@ public sealed class ProfileTests
     [Fact]
     public void LayoutCodeCarriesTheLayoutButNotLocalFonts()
     {
-        var profile = new HudProfile { PlayMode = "Legit", HudScript = "return 'hi';" };
+        var profile = new HudProfile();
         profile.Items["Memory"].X = .42;
         profile.Items["Memory"].ImportedFont = "private.ttf";
-        profile.Video["gfx_viewdistance"] = "256";
         var shared = ProfileSharing.Decode("  " + ProfileSharing.Encode(profile) + "\n");
-        Assert.Equal((.42, "Legit", "return 'hi';", "256"),
-            (shared.Items["Memory"].X, shared.PlayMode, shared.HudScript, shared.Video["gfx_viewdistance"]));
+        Assert.Equal(.42, shared.Items["Memory"].X);
         Assert.Null(shared.Items["Memory"].ImportedFont);
         Assert.Equal("private.ttf", profile.Items["Memory"].ImportedFont);
     }

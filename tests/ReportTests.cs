@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Coastal.Tests;
@@ -5,6 +6,14 @@ namespace Coastal.Tests;
 [Collection("Minecraft data")]
 public sealed class ReportTests
 {
+    // Redact's patterns have a 100 ms match timeout, and their first match also compiles the
+    // matcher, which a loaded machine can stretch past it; one match beforehand keeps the
+    // assertions below to the redaction itself.
+    static ReportTests()
+    {
+        try { Diagnostics.Redact("code=1 Bearer x sk_live_1"); } catch (RegexMatchTimeoutException) { }
+    }
+
     [Fact]
     public void RedactHidesTokensAndSecretsOnly()
     {
@@ -44,7 +53,6 @@ public sealed class ReportTests
     [Fact]
     public void SessionLogRotatesPastOneMegabyteAndIsRedacted()
     {
-        _ = MinecraftData.Root;
         var log = Path.Combine(Settings.Folder, "session-log.txt");
         File.WriteAllText(log + ".1", "older");
         File.WriteAllText(log, new string('x', 1_000_001));

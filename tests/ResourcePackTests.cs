@@ -5,34 +5,6 @@ using Xunit;
 
 namespace Coastal.Tests;
 
-/// <summary>
-/// Tests that write Settings.Folder or Minecraft's data folder share these process-wide paths, so
-/// they run one at a time in this collection.
-/// </summary>
-[CollectionDefinition("Minecraft data")]
-public sealed class MinecraftData
-{
-    /// <summary>Minecraft's unpackaged data folder under XDG_DATA_HOME, created on first use.</summary>
-    internal static string Root
-    {
-        get
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_DATA_HOME")))
-                throw new InvalidOperationException("Run the tests with XDG_DATA_HOME and XDG_CONFIG_HOME pointed at fresh temporary folders.");
-            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Packages", "Microsoft.MinecraftUWP_8wekyb3d8bbwe", "LocalState", "games", "com.mojang");
-            Directory.CreateDirectory(Path.Combine(root, "minecraftpe"));
-            Directory.CreateDirectory(Settings.Folder);
-            return root;
-        }
-    }
-
-    internal static string PackList => Path.Combine(Root, "minecraftpe", "global_resource_packs.json");
-
-    internal static string[] ListedIds() =>
-        [.. JsonNode.Parse(File.ReadAllText(PackList))!.AsArray().Select(e => (string)e!["pack_id"]!)];
-}
-
 [Collection("Minecraft data")]
 public sealed class ResourcePackTests : IDisposable
 {
@@ -40,7 +12,6 @@ public sealed class ResourcePackTests : IDisposable
 
     public ResourcePackTests()
     {
-        _ = MinecraftData.Root;
         File.Delete(Path.Combine(Settings.Folder, "pack-changes.json"));
         File.Delete(Path.Combine(Settings.Folder, "pack-order.json"));
     }

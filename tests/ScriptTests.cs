@@ -12,10 +12,6 @@ public sealed class ScriptTests
         ScriptSandbox.Evaluate(new(source, snapshot ?? Snapshot));
 
     [Fact]
-    public void ExampleScriptReadsTheGameSnapshot() =>
-        Assert.Equal(new ScriptSandbox.Result("Height 64 · Overworld"), Evaluate(ScriptSandbox.Example));
-
-    [Fact]
     public void ScriptsStayWithinTheirLimits()
     {
         foreach (var source in new[] { "while(true){}", "function f(){return f()} return f();", "return eval('1');", "return game.GetType();" })

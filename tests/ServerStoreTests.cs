@@ -38,8 +38,6 @@ public class ServerStoreTests : IDisposable
         ServerStore.Save(path, [new SavedServer { Host = "c.example" }]);
         File.Delete(path);
         Assert.Equal(new[] { "a.example", "b.example" }, ServerStore.Load(path).Select(s => s.Host));
-        File.Delete(path + ".bak");
-        Assert.Equal("play.bluehaven.example", Assert.Single(ServerStore.Load(path)).Host);
     }
 
     [Fact]

@@ -9,7 +9,6 @@ public sealed class SettingsStoreTests
     [Fact]
     public void SaveKeepsTheLastGoodFileAsBackupAndReadingFallsBackToIt()
     {
-        _ = MinecraftData.Root;
         var path = Path.Combine(Settings.Folder, "gameplay.json");
         File.Delete(path);
         File.Delete(path + ".bak");

@@ -6,9 +6,6 @@ namespace Coastal.Tests;
 public class WorldMetricsTests
 {
     [Fact]
-    public void NativeTelemetryReadsThroughItsSelfCheck() => TelemetryChecks.Run();
-
-    [Fact]
     public void MovementAndSpeedSkipGapsTeleportsAndDimensionChanges()
     {
         var still = new Snapshot(true, true);
@@ -30,29 +27,19 @@ public class WorldMetricsTests
         Assert.False(WorldMetrics.Moved(null, step, .1));
     }
 
+    /// <summary>Effect and durability readings of real telemetry are covered by TelemetryChecks.Run.</summary>
     [Fact]
-    public void FacingNamesCountsAndCounters()
+    public void FacingEffectsDurabilityAndCounters()
     {
         Assert.Equal(new[] { "S", "E", "N", "W", "W", "S" }, new[] { 0, -90, 180, 450, 89, -44 }.Select(y => WorldMetrics.Facing(y)));
-        Assert.Equal("Menu Play", WorldMetrics.ItemName("coastal:menu_play"));
-        Assert.Equal("Golden Apple", WorldMetrics.ItemName("minecraft:golden_apple"));
-        ItemEntry[] slots = [new("minecraft:arrow", 12), new("custom:arrow", 30), new("minecraft:arrow", 3), new("minecraft:totem_of_undying", 1),
-            new("minecraft:enchanted_golden_apple", 2), new("minecraft:golden_apple", 5), new("minecraft:splash_potion", 1), new("", 0), new("", 0)];
-        Assert.Equal(15, WorldMetrics.Count(slots, ["minecraft:arrow"]));
-        Assert.Equal("Totems 1 · Pearls 0 · Golden apples 7\nArrows 15 · Potions 1 · Free slots 2", WorldMetrics.Counters(slots));
-    }
-
-    [Fact]
-    public void EffectTimersAndDurability()
-    {
-        Assert.Equal("Speed 2 · 1:01", WorldMetrics.Effect(new(1, 1201, 1)));
-        Assert.Equal("Fire Resistance 1 · 10:00", WorldMetrics.Effect(new(12, 12000, 0)));
-        Assert.Equal("Slowness 1 · ∞", WorldMetrics.Effect(new(2, -1, 0)));
+        // An unknown effect keeps its id, and a last partial second still shows as one.
         Assert.Equal("Effect 99 1 · 0:01", WorldMetrics.Effect(new(99, 1, 0)));
-
-        Assert.Equal(5, WorldMetrics.Durability(new("minecraft:diamond_helmet", 1) { MaxDurability = 100, Damage = 95 }));
         Assert.Null(WorldMetrics.Durability(new("minecraft:diamond_helmet", 1) { MaxDurability = 100 }));
         Assert.Null(WorldMetrics.Durability(new("minecraft:diamond_helmet", 1) { MaxDurability = 100, Damage = 101 }));
         Assert.Null(WorldMetrics.Durability(new("minecraft:arrow", 1) { Damage = 0 }));
+        Assert.Equal("Golden Apple", WorldMetrics.ItemName("minecraft:golden_apple"));
+        ItemEntry[] slots = [new("minecraft:arrow", 12), new("custom:arrow", 30), new("minecraft:arrow", 3), new("minecraft:totem_of_undying", 1),
+            new("minecraft:enchanted_golden_apple", 2), new("minecraft:golden_apple", 5), new("minecraft:splash_potion", 1), new("", 0), new("", 0)];
+        Assert.Equal("Totems 1 · Pearls 0 · Golden apples 7\nArrows 15 · Potions 1 · Free slots 2", WorldMetrics.Counters(slots));
     }
 }

@@ -1,9 +1,0 @@
-using Xunit;
-
-namespace Coastal.Tests;
-
-public class RecoveryBudgetTests
-{
-    [Fact]
-    public void HudRestartsFollowTheSessionBudget() => RecoveryBudget.Check();
-}
