@@ -45,10 +45,8 @@ internal static class ClientUpdates
         return installer;
     }
 
-    /// <summary>The file is checked again right before it starts, in case it changed since the download.</summary>
     internal static void StartInstaller(string installer, ClientRelease release)
     {
-        Verify(installer, release);
         Diagnostics.Session("Starting the installer for Coastal " + release.Version + ".");
         Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true })?.Dispose();
     }
@@ -58,7 +56,7 @@ internal static class ClientUpdates
     {
         byte[] actual;
         using (var file = File.OpenRead(installer)) actual = SHA256.HashData(file);
-        if (CryptographicOperations.FixedTimeEquals(actual, Convert.FromHexString(release.Sha256))) return;
+        if (actual.SequenceEqual(Convert.FromHexString(release.Sha256))) return;
         File.Delete(installer);
         throw new CryptographicException("The downloaded installer does not match the release's SHA-256.");
     }

@@ -1,6 +1,4 @@
-using System.Buffers.Binary;
 using System.IO.Compression;
-using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -22,12 +20,9 @@ public class AppearancePackTests
         var hud = JsonNode.Parse(File.ReadAllText(hudPath))!;
         Assert.Equal("textures/ui/coastal_crosshair", (string?)hud["cursor_renderer"]?["texture"]);
         Assert.NotNull(hud["coastal_marker"]);
-        // The replacement crosshair is an RGBA PNG whose every pixel is transparent.
-        var png = File.ReadAllBytes(Path.Combine(pack, "textures", "ui", "coastal_crosshair.png"));
-        Assert.Equal(6, png[25]);
-        var pixels = Pixels(png);
-        Assert.Equal(16 * (16 * 4 + 1), pixels.Length);
-        Assert.DoesNotContain(pixels, b => b != 0);
+        // The texture it points at ships in the home pack that HomeInstaller installs.
+        using (var home = new ZipArchive(typeof(CrosshairPack).Assembly.GetManifestResourceStream("Coastal.HomePack")!))
+            Assert.NotNull(home.GetEntry(CrosshairPack.Texture + ".png"));
 
         var style = new HudProfile { JavaChat = true, HotbarCustom = true, HotbarRaise = 20, PotionCustom = true, PotionOffset = 40 };
         HudAppearancePack.Prepare(pack, style);
@@ -48,21 +43,5 @@ public class AppearancePackTests
         Assert.True(JsonNode.DeepEquals(original, JsonNode.Parse(File.ReadAllText(hudPath))));
         Assert.False(File.Exists(chatPath));
         Directory.Delete(pack, true);
-    }
-
-    static byte[] Pixels(byte[] png)
-    {
-        using var idat = new MemoryStream();
-        for (int at = 8; at < png.Length;)
-        {
-            int length = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at));
-            if (Encoding.ASCII.GetString(png, at + 4, 4) == "IDAT") idat.Write(png, at + 8, length);
-            at += 12 + length;
-        }
-        idat.Position = 0;
-        using var z = new ZLibStream(idat, CompressionMode.Decompress);
-        using var raw = new MemoryStream();
-        z.CopyTo(raw);
-        return raw.ToArray();
     }
 }

@@ -26,7 +26,8 @@ public class ClientUpdatesTests
             version, notes = "Fixes", installer = "setup/CoastalClientSetup.exe", sha256 = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant()
         });
 
-        Feed("0.3.1");
+        // The program's own version, all four parts, is not newer.
+        Feed(typeof(ClientUpdates).Assembly.GetName().Version!.ToString());
         Assert.Null(await ClientUpdates.Check(CancellationToken.None));
         Feed("0.3.2");
         var release = await ClientUpdates.Check(CancellationToken.None);
