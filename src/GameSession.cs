@@ -57,6 +57,8 @@ internal static class GameSession
 				return;
 
 			HomeInstaller.Deactivate();
+			// A profile without video settings puts back every value Coastal wrote that is unchanged.
+			PerformanceSettings.Apply(new HudProfile());
 			CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Storage,
 				"resource_packs", "CoastalClientHome"));
 			if (File.Exists(StateFile)) File.Delete(StateFile);
@@ -238,6 +240,7 @@ internal static class GameSession
 					// Never rewrite a profile while Minecraft is running.
 					if (HomeInstaller.GameRunning()) continue;
 					int restored = HomeInstaller.Deactivate();
+					PerformanceSettings.Apply(new HudProfile());
 					CosmeticPack.Cleanup(Path.Combine(HomeInstaller.Locations().Storage,
 						"resource_packs", "CoastalClientHome"));
 					// The state goes last, so a failed Deactivate keeps the token and the next

@@ -183,7 +183,7 @@ sealed partial class Gameplay : Window
     void PerformanceMenu()
     {
         PerformanceSettings.Normalize(Profile); var page=Page("Performance","Changes apply on your next launch through Coastal."); TextBlock notice=Copy("",13,true);
-        page.Children.Add(SoftAction("Performance Mode",()=>{Profile.Performance=!Profile.Performance;if(Profile.Performance)PerformanceSettings.Preset(Profile);notice.Text=Profile.Performance?"Saved; applies on next launch.":"Saved; this tweak is off.";Save();PerformanceMenu();}));
+        page.Children.Add(SoftAction("Performance Mode",()=>{PerformanceSettings.ApplyPreset(Profile,!Profile.Performance);notice.Text=Profile.Performance?"Saved; applies on next launch.":"Saved; this tweak is off.";Save();PerformanceMenu();}));
         page.Children.Add(SoftAction("Use Minecraft settings",()=>{Profile.Performance=false;Profile.Video.Clear();notice.Text="Saved; applies on next launch.";Save();PerformanceMenu();}));
         page.Children.Add(Copy("Performance Mode selects an 8-chunk render distance, uncapped FPS, reduced particle range, and simpler sky, leaves, lighting and menus.",13,true));
         // A key absent from Video shows as "Minecraft". Any manual choice turns Performance Mode

@@ -14,7 +14,9 @@ sealed partial class Gameplay
     private void CrosshairMenu()
     {
         var page = Page("Crosshair", "Shape, size, gap, thickness, color and outline. Changes are live.");
-        crosshairPreview = new Canvas { Width = 64, Height = 64 };
+        // The menu rounds and snaps its layout (ClientPolish.Apply) and the live crosshair does
+        // neither, so the preview turns both off to draw the same pixels.
+        crosshairPreview = new Canvas { Width = 64, Height = 64, UseLayoutRounding = false, SnapsToDevicePixels = false };
         page.Children.Add(new Border { Child = crosshairPreview, Background = new SolidColorBrush(Color.FromRgb(58, 74, 92)), CornerRadius = new(10),
             Padding = new(8), Margin = new(0, 0, 0, 12), HorizontalAlignment = HorizontalAlignment.Left });
         void Changed() { Save(); DrawCrosshair(); }

@@ -63,6 +63,18 @@ sealed partial class Gameplay
         panel.Children.Add(Choices(["Coastal blue", "Mint", "White"], item.Accent ?? Profile.Accent, value => { item.Accent = value; Save(); ApplyProfile(); }));
         Slider(panel, "Size", .6, 1.8, item.Scale, value => item.Scale = value);
         Slider(panel, "Opacity", .25, 1, item.Opacity, value => item.Opacity = value);
+        // Three widgets have an option of their own.
+        if (name == "Watermark")
+        {
+            var label = new TextBox { Text = Profile.WatermarkText, MaxLength = 64, Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8) };
+            label.TextChanged += (_, _) => { Profile.WatermarkText = label.Text; Save(); ApplyProfile(); };
+            panel.Children.Add(Copy("Label", 14));
+            panel.Children.Add(label);
+        }
+        if (name == "Coordinates")
+            panel.Children.Add(Switch("Nether conversion", Profile.NetherCoordinateConversion, value => { Profile.NetherCoordinateConversion = value; Save(); ApplyProfile(); }));
+        if (name == "Low durability")
+            Slider(panel, "Warn at (% left)", 1, 50, Math.Clamp(Profile.DurabilityWarningPercent, 1, 50), value => Profile.DurabilityWarningPercent = (int)value);
         panel.Children.Add(Copy("Font · all widgets", 14));
         panel.Children.Add(Choices(["Classic", "Mono"], item.Font, value => SetSharedFont(value, null!)));
         panel.Children.Add(SoftAction("Import font", ImportFont));

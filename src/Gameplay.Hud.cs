@@ -166,15 +166,15 @@ sealed partial class Gameplay
     private void TickPing(long now)
     {
         string endpoint = Profile.PingHost + ":" + Profile.PingPort;
+        // QueryPing sets pingRequest at once and, when it ends, schedules the next query. A new
+        // server is queried at once, without waiting for the cancelled request to end.
         if (endpoint != pingEndpoint)
         {
             pingRequest?.Cancel();
             pingEndpoint = endpoint;
             pingText.Text = Profile.PingHost + " · …";
-            nextPing = 0;
         }
-        // QueryPing sets pingRequest at once and, when it ends, schedules the next query.
-        if (pingRequest is not null || now < nextPing) return;
+        else if (pingRequest is not null || now < nextPing) return;
         QueryPing(Profile.PingHost, Profile.PingPort, endpoint);
     }
 

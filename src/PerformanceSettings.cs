@@ -62,19 +62,32 @@ internal static class PerformanceSettings
             if (!Valid(key, profile.Video[key])) profile.Video.Remove(key);
     }
 
+    static readonly Dictionary<string, string> PresetValues = new()
+    {
+        ["gfx_vsync"] = "0", ["gfx_max_framerate"] = "0", ["gfx_viewdistance"] = "128",
+        ["gfx_particleviewdistance"] = "0.25", ["gfx_bubble_particles"] = "0", ["gfx_toggleclouds"] = "0",
+        ["gfx_fancyskies"] = "0", ["gfx_transparentleaves"] = "0", ["gfx_smoothlighting"] = "0",
+        ["screen_animations"] = "0"
+    };
+
     /// <summary>
     /// Overwrites only the listed keys; other valid video settings remain.
     /// </summary>
     internal static void Preset(HudProfile profile)
     {
         Normalize(profile);
-        foreach (var (key, value) in new Dictionary<string, string>
-        {
-            ["gfx_vsync"] = "0", ["gfx_max_framerate"] = "0", ["gfx_viewdistance"] = "128",
-            ["gfx_particleviewdistance"] = "0.25", ["gfx_bubble_particles"] = "0", ["gfx_toggleclouds"] = "0",
-            ["gfx_fancyskies"] = "0", ["gfx_transparentleaves"] = "0", ["gfx_smoothlighting"] = "0",
-            ["screen_animations"] = "0"
-        }) profile.Video[key] = value;
+        foreach (var (key, value) in PresetValues) profile.Video[key] = value;
+    }
+
+    /// <summary>
+    /// Turns Performance Mode on or off. On applies the preset; off removes the preset's keys that
+    /// still hold its value, so a manual choice stays.
+    /// </summary>
+    internal static void ApplyPreset(HudProfile profile, bool on)
+    {
+        profile.Performance = on;
+        if (on) Preset(profile);
+        else foreach (var (key, value) in PresetValues) if (profile.Video.GetValueOrDefault(key) == value) profile.Video.Remove(key);
     }
 
     internal static string Rewrite(string content, Dictionary<string, string> desired, Dictionary<string, ManagedValue> journal)

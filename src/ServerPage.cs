@@ -19,6 +19,8 @@ internal sealed class ServerPage : UserControl, IDisposable
     readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 8, 0, 12) };
     readonly TextBox nameBox = Input(160), hostBox = Input(220), portBox = Input(70);
     readonly Dictionary<SavedServer, string> pings = [];
+    /// <summary>Each listed server's ping line in the list as last drawn.</summary>
+    readonly Dictionary<SavedServer, TextBlock> pingTexts = [];
     List<SavedServer> servers = ServerStore.Load(ServerStore.PathName);
     bool joining;
 
@@ -68,6 +70,7 @@ internal sealed class ServerPage : UserControl, IDisposable
     void Render()
     {
         list.Children.Clear();
+        pingTexts.Clear();
         if (servers.Count == 0) list.Children.Add(new TextBlock { Text = "No saved servers. Add one above." });
         foreach (var server in servers.OrderByDescending(s => s.Favorite))
         {
@@ -75,11 +78,11 @@ internal sealed class ServerPage : UserControl, IDisposable
             details.Children.Add(new TextBlock { Text = (server.Favorite ? "★ " : "") + server.Name, FontSize = 16, FontWeight = FontWeights.SemiBold });
             details.Children.Add(new TextBlock { Text = server.Host + ":" + server.Port, Foreground = new SolidColorBrush(Color.FromRgb(54, 95, 122)) });
             if (server.LastConnectionRequest is { } last) details.Children.Add(new TextBlock { Text = "Last join requested " + last.ToLocalTime().ToString("g") });
-            var ping = new TextBlock { Text = pings.GetValueOrDefault(server, "") };
+            var ping = pingTexts[server] = new TextBlock { Text = pings.GetValueOrDefault(server, "") };
             details.Children.Add(ping);
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             buttons.Children.Add(Command(server.Favorite ? "Unfavorite" : "Favorite", () => { server.Favorite = !server.Favorite; if (!Persist(servers)) server.Favorite = !server.Favorite; }));
-            buttons.Children.Add(Command("Check ping", () => _ = CheckPing(server, ping)));
+            buttons.Children.Add(Command("Check ping", () => _ = CheckPing(server)));
             buttons.Children.Add(Command("Join", () => _ = Join(server)));
             buttons.Children.Add(Command("Remove", () => { pings.Remove(server); Persist(servers.Where(s => s != server).ToList()); }));
             var row = new DockPanel { Margin = new(0, 6, 0, 6) };
@@ -90,9 +93,9 @@ internal sealed class ServerPage : UserControl, IDisposable
         }
     }
 
-    async Task CheckPing(SavedServer server, TextBlock text)
+    async Task CheckPing(SavedServer server)
     {
-        text.Text = "Checking…";
+        ShowPing(server, "Checking…");
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(pending.Token);
         timeout.CancelAfter(TimeSpan.FromSeconds(3));
         string result;
@@ -100,8 +103,15 @@ internal sealed class ServerPage : UserControl, IDisposable
         catch (OperationCanceledException) when (pending.IsCancellationRequested) { return; }
         catch (OperationCanceledException) { result = "No query response. The server may still be online."; }
         catch (Exception ex) { result = "Ping failed: " + ex.Message; }
-        pings[server] = result;
-        text.Text = result;
+        ShowPing(server, result);
+    }
+
+    /// <summary>Keeps the text for redraws and shows it in the server's current row; a removed server keeps none.</summary>
+    void ShowPing(SavedServer server, string text)
+    {
+        if (!pingTexts.TryGetValue(server, out var row)) return;
+        pings[server] = text;
+        row.Text = text;
     }
 
     async Task Join(SavedServer server)

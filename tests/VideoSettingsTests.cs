@@ -27,4 +27,16 @@ public sealed class VideoSettingsTests
         PerformanceSettings.Apply(profile);
         Assert.Equal(vanilla.Replace("720", "256"), File.ReadAllText(options));
     }
+
+    [Fact]
+    public void PerformanceModeOffKeepsOnlyManualChoices()
+    {
+        var profile = new HudProfile();
+        PerformanceSettings.ApplyPreset(profile, true);
+        // A manual choice made while the mode was on.
+        profile.Video["gfx_viewdistance"] = "256";
+        PerformanceSettings.ApplyPreset(profile, false);
+        Assert.False(profile.Performance);
+        Assert.Equal(new Dictionary<string, string> { ["gfx_viewdistance"] = "256" }, profile.Video);
+    }
 }
