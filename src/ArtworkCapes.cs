@@ -6,8 +6,9 @@ using System.Windows.Media.Imaging;
 namespace Coastal;
 
 /// <summary>
-/// The animated art capes. Each frame is drawn procedurally as 40×68 cape pixels, each shown as a
-/// 4×4 block of the 160×272 panel. Colours are kept as 0xRRGGBB, so Ids and Frames need no WPF.
+/// The art capes, each a single coordinated frame drawn procedurally as 40×68 cape pixels, each
+/// shown as a 4×4 block of the 160×272 panel. Colours are kept as 0xRRGGBB, so Ids and Frames
+/// need no WPF.
 /// </summary>
 internal static class ArtworkCapes
 {
@@ -16,12 +17,12 @@ internal static class ArtworkCapes
     // Seed 0 draws the spiral nebula; the others draw a ringed planet with an orbiting moon.
     private static readonly Art[] All =
     [
-        new("art-nebulus", 16, 0, 0x0B0820, 0xB45CFF, 0xFFD6F6),
-        new("art-space-7", 12, 7, 0x06142B, 0x3FA7FF, 0xE4F4FF),
-        new("art-space-10", 12, 10, 0x140A1F, 0xFF7A59, 0xFFE3B0),
-        new("art-space-14", 12, 14, 0x061F1C, 0x4DFFC3, 0xD9FFF0),
-        new("art-space-21", 12, 21, 0x1A0B12, 0xFF4F8B, 0xFFD0E0),
-        new("art-space-23", 12, 23, 0x0E1330, 0xFFD25A, 0xFFF6D8),
+        new("art-nebulus", 1, 0, 0x0B0820, 0xB45CFF, 0xFFD6F6),
+        new("art-space-7", 1, 7, 0x06142B, 0x3FA7FF, 0xE4F4FF),
+        new("art-space-10", 1, 10, 0x140A1F, 0xFF7A59, 0xFFE3B0),
+        new("art-space-14", 1, 14, 0x061F1C, 0x4DFFC3, 0xD9FFF0),
+        new("art-space-21", 1, 21, 0x1A0B12, 0xFF4F8B, 0xFFD0E0),
+        new("art-space-23", 1, 23, 0x0E1330, 0xFFD25A, 0xFFF6D8),
     ];
 
     internal static readonly string[] Ids = [.. All.Select(a => a.Id)];

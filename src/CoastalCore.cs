@@ -73,7 +73,8 @@ static class ResourcePacks
                 return Read(folder);
             }
             catch (Exception exception) when (exception is IOException or JsonException or FormatException
-                or InvalidOperationException or NullReferenceException or UnauthorizedAccessException)
+                or InvalidOperationException or NullReferenceException or UnauthorizedAccessException
+                or InvalidDataException)
             {
                 return null;
             }
@@ -109,12 +110,12 @@ static class ResourcePacks
             if (!ValidManagedId(id)) throw new InvalidDataException("Invalid managed pack identity.");
             // An enabled pack must match exactly one installed pack. A disabled pack needs no
             // match, because it is only removed.
-            var pack = enabled ? packs.SingleOrDefault(p => p.Id == id)
-                ?? throw new IOException("An enabled pack is missing or duplicated. Open Resource packs to review it.") : null;
+            var pack = enabled ? (packs.Where(p => p.Id == id).ToArray() is [var single] ? single
+                : throw new IOException("An enabled pack is missing or duplicated. Open Resource packs to review it.")) : null;
             // Every existing entry for the id is removed, including duplicates, before an enabled
             // pack is appended once at the end. The later Reorder places it.
             for (var i = result.Count - 1; i >= 0; i--)
-                if (string.Equals((string?)result[i]!["pack_id"], id, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(os((string?)result[i]!["pack_id"]!), id, StringComparison.OrdinalIgnoreCase))
                     result.RemoveAt(i);
             if (pack != null) result.Add(new JsonObject { ["pack_id"] = id,
                 ["version"] = JsonSerializer.SerializeToNode(pack.Version) });
@@ -263,7 +264,8 @@ static class ResourcePacks
                 ResourcePack? existing = null;
                 try { existing = Read(existingFolder); }
                 catch (Exception exception) when (exception is IOException or JsonException
-                    or FormatException or InvalidOperationException or NullReferenceException)
+                    or FormatException or InvalidOperationException or NullReferenceException
+                    or UnauthorizedAccessException or InvalidDataException)
                 {
                 }
                 if (existing?.Id == pack.Id)

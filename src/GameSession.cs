@@ -168,7 +168,7 @@ internal static class GameSession
 					    age >= TimeSpan.FromSeconds(-5) && age < TimeSpan.FromSeconds(120))
 						pid = existing.Id;
 				}
-				catch (ArgumentException) { }
+				catch (Exception e) when (e is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { }
 			}
 
 			// Polls every 500 ms for up to 120 seconds from the session start, about 240 checks at

@@ -38,7 +38,7 @@ internal sealed class GameTelemetry : IDisposable {
         testRead = read;
     }
     internal long PlayerAddress { get { lock (readLock) return observedPlayer; } }
-    internal string InspectInventory() {
+    internal string InspectInventory() { lock (readLock) {
         if (observedPlayer == 0) return "No player";
         long supply = Pointer(observedPlayer + 1504), inventory = Pointer(supply + 184);
         var lines = new List<string> { $"Inventory getter RVA: {Pointer(Pointer(inventory) + 56) - image:X}" };
@@ -56,7 +56,7 @@ internal sealed class GameTelemetry : IDisposable {
             lines.Add($"Armor getter: {Pointer(Pointer(container) + 56) - image:X}; type: {Bytes(container + 8, 1)[0]}; vector: {Pointer(container + 416):X} {Pointer(container + 424):X}");
         }
         return string.Join("\n", lines);
-    }
+    } }
     [DllImport("kernel32.dll", SetLastError = true)] static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
     [DllImport("kernel32.dll")] static extern bool ReadProcessMemory(IntPtr process, IntPtr address, byte[] buffer, nuint size, out nuint read);
     [DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr handle);

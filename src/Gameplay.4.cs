@@ -180,11 +180,11 @@ sealed partial class Gameplay : Window
         ShowMenuPage(page,"Features");
     }
 
-    void PerformanceMenu()
+    void PerformanceMenu(string message="")
     {
-        PerformanceSettings.Normalize(Profile); var page=Page("Performance","Changes apply on your next launch through Coastal."); TextBlock notice=Copy("",13,true);
-        page.Children.Add(SoftAction("Performance Mode",()=>{PerformanceSettings.ApplyPreset(Profile,!Profile.Performance);notice.Text=Profile.Performance?"Saved; applies on next launch.":"Saved; this tweak is off.";Save();PerformanceMenu();}));
-        page.Children.Add(SoftAction("Use Minecraft settings",()=>{Profile.Performance=false;Profile.Video.Clear();notice.Text="Saved; applies on next launch.";Save();PerformanceMenu();}));
+        PerformanceSettings.Normalize(Profile); var page=Page("Performance","Changes apply on your next launch through Coastal."); TextBlock notice=Copy(message,13,true);
+        page.Children.Add(SoftAction("Performance Mode",()=>{PerformanceSettings.ApplyPreset(Profile,!Profile.Performance);notice.Text=Profile.Performance?"Saved; applies on next launch.":"Saved; this tweak is off.";Save();PerformanceMenu(notice.Text);}));
+        page.Children.Add(SoftAction("Use Minecraft settings",()=>{Profile.Performance=false;Profile.Video.Clear();notice.Text="Saved; applies on next launch.";Save();PerformanceMenu(notice.Text);}));
         page.Children.Add(Copy("Performance Mode selects an 8-chunk render distance, uncapped FPS, reduced particle range, and simpler sky, leaves, lighting and menus.",13,true));
         // A key absent from Video shows as "Minecraft". Any manual choice turns Performance Mode
         // off.

@@ -23,7 +23,7 @@ internal static class Keybinds
 
     /// <summary>
     /// Zoom and freelook count as 0 while their camera feature is off, so a disabled feature never
-    /// clashes. Entries with key 0 are dropped.
+    /// clashes. Entries with key 0 are dropped, and so are null entries.
     /// </summary>
     internal static (string Name, int Key)[] Actions(HudProfile p) => new (string Name, int Key)[]
         {
@@ -32,8 +32,8 @@ internal static class Keybinds
             ("Quick swap", p.QuickSwapKey), ("Zoom hold", p.Camera?.Zoom == true ? p.Camera.ZoomKey : 0),
             ("Freelook hold", p.Camera?.Freelook == true ? p.Camera.FreelookKey : 0)
         }
-        .Concat(p.Items.Where(i => i.Value.Keybind != 0).Select(i => (i.Key + " toggle", i.Value.Keybind)))
-        .Concat(p.ModulePreferences.Where(i => i.Value.Keybind != 0).Select(i => (i.Key + " settings", i.Value.Keybind)))
+        .Concat(p.Items.Where(i => i.Value is not null && i.Value.Keybind != 0).Select(i => (i.Key + " toggle", i.Value.Keybind)))
+        .Concat(p.ModulePreferences.Where(i => i.Value is not null && i.Value.Keybind != 0).Select(i => (i.Key + " settings", i.Value.Keybind)))
         .ToArray();
 
     internal static string Name(int key) => key == 0 ? "None" : KeyInterop.KeyFromVirtualKey(key).ToString();

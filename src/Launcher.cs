@@ -182,11 +182,11 @@ public partial class Launcher : Window
     void SetStatus(string message, bool error = false)
     {
         noticeTimer.Stop();
-        // Any message containing "ready" in any case, such as the progress text in PrepareHome, or
-        // one starting "Opening Minecraft", goes only to the Play button tooltip and hides the
-        // notice.
-        if (message.Contains("ready", StringComparison.OrdinalIgnoreCase) ||
-            message.StartsWith("Opening Minecraft", StringComparison.Ordinal))
+        // Any message that is not an error and contains "ready" in any case, such as the progress
+        // text in PrepareHome, or starts "Opening Minecraft", goes only to the Play button tooltip
+        // and hides the notice.
+        if (!error && (message.Contains("ready", StringComparison.OrdinalIgnoreCase) ||
+            message.StartsWith("Opening Minecraft", StringComparison.Ordinal)))
         {
             LaunchButton.ToolTip = message;
             HideNotice();

@@ -76,7 +76,7 @@ internal sealed class StoreWindow : UserControl, IDisposable
         web.CoreWebView2.Navigate(StoreAddress);
     }
 
-    /// <summary>Each art cape with its animated preview, access label and price for this account.</summary>
+    /// <summary>Each art cape with its preview, access label and price for this account.</summary>
     async Task ShowCapes()
     {
         await ClientCosmetics.Refresh();

@@ -59,6 +59,8 @@ public sealed class ProfileTests
             Edit(b => Profiles(b)[" "] = Profiles(b)["PvP"]!.DeepClone()), Edit(b => Profiles(b)["PvP"] = null),
             Edit(b => Profiles(b)["Survival"]!["QuickSwapKey"] = 49), json + new string(' ', 1_000_000) })
             Assert.Throws<InvalidDataException>(() => ProfileSharing.ImportAll(bad, ModulePreferences.Normalize));
+        // A null HUD entry has no shortcut to clash with.
+        Assert.Null(ProfileSharing.ImportAll(Edit(b => Profiles(b)["PvP"]!["Items"]!["CPS"] = null), ModulePreferences.Normalize).Profiles["PvP"].Items["CPS"]);
     }
 
     [Fact]

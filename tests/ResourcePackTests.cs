@@ -18,13 +18,23 @@ public sealed class ResourcePackTests : IDisposable
 
     public void Dispose() => Directory.Delete(work, true);
 
+    static string Manifest(string id, string type = "resources") =>
+        JsonSerializer.Serialize(new { header = new { uuid = id, name = "Pack", version = new[] { 1, 2, 0 } }, modules = new[] { new { type } } });
+
+    static string GameRoot => Path.Combine(HomeInstaller.ResolveDataRoot(HomeInstaller.Locations().Storage), "resource_packs");
+
+    static void Folder(string name, string manifest)
+    {
+        Directory.CreateDirectory(Path.Combine(GameRoot, name));
+        File.WriteAllText(Path.Combine(GameRoot, name, "manifest.json"), manifest);
+    }
+
     string Archive(string id, params string[] extra)
     {
         var file = Path.Combine(work, Guid.NewGuid().ToString("N") + ".mcpack");
         using var zip = ZipFile.Open(file, ZipArchiveMode.Create);
         using (var manifest = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
-            manifest.Write(JsonSerializer.Serialize(new { header = new { uuid = id, name = "Pack", version = new[] { 1, 2, 0 } },
-                modules = new[] { new { type = "resources" } } }));
+            manifest.Write(Manifest(id));
         foreach (var name in extra)
             using (var entry = new StreamWriter(zip.CreateEntry(name).Open())) entry.Write("x");
         return file;
@@ -33,9 +43,11 @@ public sealed class ResourcePackTests : IDisposable
     [Fact]
     public void ImportedPacksAreEnabledAndOrderedInTheGameList()
     {
-        File.WriteAllText(MinecraftData.PackList, """[{"pack_id":"other","unknown":17}]""");
-        var root = Path.Combine(HomeInstaller.ResolveDataRoot(HomeInstaller.Locations().Storage), "resource_packs");
+        var root = GameRoot;
         string a = Guid.NewGuid().ToString(), b = Guid.NewGuid().ToString();
+        // A behaviour pack beside them is skipped, and the game's braced form of b is replaced.
+        Folder("behaviour", Manifest(Guid.NewGuid().ToString(), "data"));
+        File.WriteAllText(MinecraftData.PackList, $$"""[{"pack_id":"other","unknown":17},{"pack_id":"{{{b.ToUpperInvariant()}}}"}]""");
         var imported = ResourcePacks.Import(Archive(a), root);
         ResourcePacks.Import(Archive(b), root);
         Assert.True(File.Exists(Path.Combine(imported.Folder, "manifest.json")));
@@ -84,6 +96,13 @@ public sealed class ResourcePackTests : IDisposable
             Assert.Equal(list, File.ReadAllText(MinecraftData.PackList));
             Assert.True(ResourcePacks.Changes()[missing]);
         }
+        var twice = Guid.NewGuid().ToString();
+        Folder("first", Manifest(twice));
+        Folder("second", Manifest(twice));
+        File.WriteAllText(MinecraftData.PackList, "[]");
+        ResourcePacks.Set(missing, false);
+        ResourcePacks.Set(twice, true);
+        Assert.Throws<IOException>(ResourcePacks.Apply);
         Assert.Throws<InvalidDataException>(() => ResourcePacks.Set("not-a-pack", true));
         Assert.Throws<InvalidDataException>(() => ResourcePacks.SetOrder([missing, missing.ToUpperInvariant()]));
         Assert.Throws<InvalidDataException>(() => ResourcePacks.SetOrder([HomeInstaller.PackId]));
