@@ -31,11 +31,11 @@ internal static class GameSession
 	static void Write(State state)
 	{
 		Directory.CreateDirectory(Settings.Folder);
-		var probe = StateFile + ".tmp";
-		File.WriteAllText(probe, System.Text.Json.JsonSerializer.Serialize(state));
+		var temp = StateFile + ".tmp";
+		File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(state));
 		// Writing a temp file and then replacing the state means a reader sees either the old or
 		// the new state, never a partial file.
-		File.Move(probe, StateFile, true);
+		File.Move(temp, StateFile, true);
 	}
 
 	/// <summary>Recover stale state before opening the control window.</summary>
@@ -97,15 +97,15 @@ internal static class GameSession
 			try
 			{
 				ResourcePacks.Apply();
-				var appearance = GameplaySettings.Load();
-				PerformanceSettings.Apply(appearance.Profiles[appearance.Active]);
+				var gameplay = GameplaySettings.Load();
+				PerformanceSettings.Apply(gameplay.Profiles[gameplay.Active]);
 				HomeInstaller.Install(true);
 				var packRoot = Path.Combine(HomeInstaller.Locations().Storage,
 					"resource_packs", "CoastalClientHome");
 				CrosshairPack.Prepare(packRoot);
 				ClientCosmetics.Refresh().GetAwaiter().GetResult();
 				CosmeticPack.Prepare(packRoot);
-				HudAppearancePack.Prepare(packRoot, appearance.Profiles[appearance.Active]);
+				HudAppearancePack.Prepare(packRoot, gameplay.Profiles[gameplay.Active]);
 
 				var watcher = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "CoastalClient.exe"),
 					"--watch-session " + session.Token)

@@ -139,10 +139,10 @@ internal static class HomeInstaller
         if (Directory.Exists(allPacks))
             foreach (string directory in Directory.GetDirectories(allPacks))
             {
-                string pack = Path.Combine(directory, "manifest.json");
-                if (!File.Exists(pack)) continue;
+                string manifestPath = Path.Combine(directory, "manifest.json");
+                if (!File.Exists(manifestPath)) continue;
                 // An unreadable manifest is skipped, so that folder is not treated as ours.
-                try { if (JsonNode.Parse(File.ReadAllText(pack))?[@"header"]?[@"uuid"]?.GetValue<string>() == PackId) existing.Add(directory); }
+                try { if (JsonNode.Parse(File.ReadAllText(manifestPath))?[@"header"]?[@"uuid"]?.GetValue<string>() == PackId) existing.Add(directory); }
                 catch (JsonException) { }
             }
         if (existing.Count == 0)
@@ -195,13 +195,12 @@ internal static class HomeInstaller
                         File.AppendAllText(Path.Combine(backup, "restore-map.txt"), captured + " => " + target + Environment.NewLine);
                         Directory.Move(target, captured);
                     }
-                    string? capturedPath = captured;
                     // The undo is pushed before the staged folder moves in, so a failed move still
                     // restores the captured folder.
                     undo.Push(() =>
                     {
                         if (Directory.Exists(target)) Directory.Delete(target, true);
-                        if (capturedPath != null) Directory.Move(capturedPath, target);
+                        if (captured != null) Directory.Move(captured, target);
                     });
                     Directory.Move(stage, target);
                 }

@@ -67,11 +67,11 @@ internal static class InstallerTests
             HomeInstaller.InstallAt(storage, [profile], bytes, backups, false, true);
 
             // Snapshot used to prove a failed preflight writes nothing to the pack folder.
-            var marker = File.ReadAllBytes(Path.Combine(installed, "manifest.json"));
+            var manifestBefore = File.ReadAllBytes(Path.Combine(installed, "manifest.json"));
             File.WriteAllText(activationFile, "invalid json");
             ExpectFailure(() => HomeInstaller.InstallAt(storage, [profile], bytes, backups, false, true), "malformed activation");
             Check(File.ReadAllText(activationFile) == "invalid json", "malformed file left untouched");
-            Check(File.ReadAllBytes(Path.Combine(installed, "manifest.json")).SequenceEqual(marker), "pack unchanged on preflight error");
+            Check(File.ReadAllBytes(Path.Combine(installed, "manifest.json")).SequenceEqual(manifestBefore), "pack unchanged on preflight error");
 
             const string duplicateActivation = "[{\"pack_id\":\"9a62eb82-fb92-4a65-83cb-73e090e46677\",\"version\":[0,1,0]},{\"pack_id\":\"9a62eb82-fb92-4a65-83cb-73e090e46677\",\"version\":[0,1,0]}]";
             Check(JsonNode.Parse(HomeInstaller.Merge(duplicateActivation, new JsonArray(0, 2, 0)))!.AsArray().Count == 1, "duplicate activation removed");

@@ -28,8 +28,7 @@ static class JavaAppearance
         // Hide the stock in-grid slot row and add ours.
         hcontrols.First(x => x?["hotbar_slots@hud.hotbar_slots_renderer"] != null)!
             ["hotbar_slots@hud.hotbar_slots_renderer"]!["ignored"] = true;
-        var at = 0;
-        hcontrols.Insert(at, JsonNode.Parse(@"{""coastal_java_hotbar"":{
+        hcontrols.Insert(0, JsonNode.Parse(@"{""coastal_java_hotbar"":{
             ""type"":""image"",""texture"":""textures/ui/coastal_java_hotbar"",
             ""size"":[182,22],""layer"":0,
             ""bindings"":[{""binding_name"":""#hotbar_visible"",""binding_name_override"":""#visible""}]}}")!);
@@ -123,7 +122,7 @@ static class JavaAppearance
         }
         var path = Path.Combine(pack, "ui", "chat_screen.json");
         // With no restorable original, a bare chat namespace is built up instead.
-        var mc = File.Exists(path)
+        var chatScreen = File.Exists(path)
             ? JsonNode.Parse(File.ReadAllText(path))!.AsObject()
             : new JsonObject { ["namespace"] = "chat" };
         // The basis file is read from the Tools folder beside the program, and the call throws if
@@ -134,17 +133,17 @@ static class JavaAppearance
         cscontent["controls"]!.AsArray()
             .First(x => x?["chat_top_panel@chat.chat_header"] != null)!
             ["chat_top_panel@chat.chat_header"]!["ignored"] = true;
-        mc["chat_screen_content"] = cscontent;
-        mc["chat_background"] = new JsonObject { ["type"] = "panel" };
+        chatScreen["chat_screen_content"] = cscontent;
+        chatScreen["chat_background"] = new JsonObject { ["type"] = "panel" };
         var scroll = basis["messages_scrolling_panel@common.scrolling_panel"]!.DeepClone();
         scroll["size"] = new JsonArray("45%", "45%");
         scroll["offset"] = new JsonArray(4, -36);
-        mc["messages_scrolling_panel@common.scrolling_panel"] = scroll;
+        chatScreen["messages_scrolling_panel@common.scrolling_panel"] = scroll;
         var mt = basis["messages_text"]!.DeepClone();
         var mtlabel = mt["controls"]![0]!["text"]!;
         mtlabel["font_type"] = "default";
         mtlabel["shadow"] = true;
-        mc["messages_text"] = mt;
+        chatScreen["messages_text"] = mt;
         var text = basis["text_edit_box@common.text_edit_box"]!.DeepClone();
         // Height is pinned at 18 so it matches the 18px bottom panel it sits in.
         text["size"] = new JsonArray("100%", 18);
@@ -152,8 +151,8 @@ static class JavaAppearance
         text["max_size"] = new JsonArray("100%", 18);
         text["$text_background_default"] = "chat.coastal_input_background";
         text["$text_background_hover"] = "chat.coastal_input_background";
-        mc["text_edit_box@common.text_edit_box"] = text;
-        mc["coastal_input_background"] = new JsonObject
+        chatScreen["text_edit_box@common.text_edit_box"] = text;
+        chatScreen["coastal_input_background"] = new JsonObject
         {
             ["type"] = "image",
             ["texture"] = "textures/ui/Black",
@@ -161,7 +160,7 @@ static class JavaAppearance
             ["size"] = new JsonArray("100%", "100%"),
         };
         // Java input row: only the text box, 2px above the bottom.
-        mc["chat_bottom_panel"] = new JsonObject
+        chatScreen["chat_bottom_panel"] = new JsonObject
         {
             ["type"] = "stack_panel",
             ["orientation"] = "horizontal",
@@ -178,7 +177,7 @@ static class JavaAppearance
                 new JsonObject { ["text_box@chat.text_edit_box"] = new JsonObject { } },
                 new JsonObject { ["send_button@chat.send_button"] = new JsonObject { ["ignored"] = true } }),
         };
-        File.WriteAllText(path, mc.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(path, chatScreen.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
     // The original UI file: from the saved originals if present, else from the bundled

@@ -28,7 +28,7 @@ internal sealed record MinecraftInfo(string Username, string Version, string? Sk
                 if (!File.Exists(opts)) continue;
                 var lines = File.ReadAllLines(opts);
                 // 12 is the length of "mp_username:", so "mp_username: Steve" gives "Steve".
-                string? u = lines.FirstOrDefault(l => l.StartsWith("mp_username:"))?[12..].Trim();
+                string? optionsName = lines.FirstOrDefault(l => l.StartsWith("mp_username:"))?[12..].Trim();
                 // The first root that has a non-empty xuid wins.
                 if (xuid.Length == 0) xuid = lines.FirstOrDefault(l => l.StartsWith("last_xuid:"))?[10..].Trim() ?? "";
                 // Only the text after the last underscore is used. It must parse as a GUID to name
@@ -39,7 +39,7 @@ internal sealed record MinecraftInfo(string Username, string Version, string? Sk
                     string saved = Path.Combine(root, "custom_skins", guid.ToString("D") + ".png");
                     // The username is taken only from the root whose skin file exists, and the
                     // search stops there.
-                    if (File.Exists(saved)) { skin = saved; status = "Saved Minecraft skin"; if (!string.IsNullOrEmpty(u)) { username = u!; } break; }
+                    if (File.Exists(saved)) { skin = saved; status = "Saved Minecraft skin"; if (!string.IsNullOrEmpty(optionsName)) { username = optionsName!; } break; }
                 }
             }
         }

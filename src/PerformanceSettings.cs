@@ -116,7 +116,7 @@ internal static class PerformanceSettings
     internal static void Apply(HudProfile profile)
     {
         Normalize(profile);
-        foreach (var dir in HomeInstaller.Locations().Item2)
+        foreach (var dir in HomeInstaller.Locations().Profiles)
         {
             var options = Path.Combine(dir, "minecraftpe", "options.txt");
             if (!File.Exists(options)) continue;

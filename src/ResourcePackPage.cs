@@ -39,8 +39,7 @@ internal sealed class ResourcePackPage : UserControl {
       Run(() => {
         // Importing is refused while the game runs; Run shows this message in the status line.
         if (HomeInstaller.GameRunning()) throw new IOException("Close Minecraft before importing a pack.");
-        var roots = HomeInstaller.Locations();
-        var destination = Path.Combine(HomeInstaller.ResolveDataRoot(roots.Item1), "resource_packs");
+        var destination = Path.Combine(HomeInstaller.ResolveDataRoot(HomeInstaller.Locations().Storage), "resource_packs");
         var imported = ResourcePacks.Import(dialog.FileName, destination);
         status.Text = "Imported " + imported.Name + ". Enable it below.";
       });
@@ -68,7 +67,7 @@ internal sealed class ResourcePackPage : UserControl {
     var installed = ResourcePacks.Installed();
     // Missing list files are skipped. A file whose top level is not a JSON array throws and ends
     // up in the status line.
-    var lists = HomeInstaller.Locations().Item2
+    var lists = HomeInstaller.Locations().Profiles
       .Select(root => Path.Combine(root, "minecraftpe", "global_resource_packs.json"))
       .Where(File.Exists)
       .Select(path => JsonNode.Parse(File.ReadAllText(path))!.AsArray()).ToArray();
@@ -143,8 +142,7 @@ internal sealed class ResourcePackPage : UserControl {
     if (dialog.ShowDialog() is not true) return;
     Run(() => {
       if (HomeInstaller.GameRunning()) throw new IOException("Close Minecraft before importing a pack.");
-      var roots = HomeInstaller.Locations();
-      var destination = Path.Combine(HomeInstaller.ResolveDataRoot(roots.Item1), "resource_packs");
+      var destination = Path.Combine(HomeInstaller.ResolveDataRoot(HomeInstaller.Locations().Storage), "resource_packs");
       var imported = ResourcePacks.Import(dialog.FileName, destination);
       status.Text = "Imported " + imported.Name + ". Enable it below.";
     });

@@ -9,14 +9,14 @@ namespace Coastal;
 sealed record ResourcePack(string Id, string Name, int[] Version, string Folder);
 static class ResourcePacks
 {
-    static string Pending => Path.Combine(Settings.Folder, "pack-changes.json");
+    static string PendingFile => Path.Combine(Settings.Folder, "pack-changes.json");
     static string OrderFile => Path.Combine(Settings.Folder, "pack-order.json");
     internal static string[] Order() =>
         File.Exists(OrderFile) ? JsonSerializer.Deserialize<string[]>(File.ReadAllText(OrderFile))
             ?? Array.Empty<string>() : Array.Empty<string>();
     static bool ValidManagedId(string id) =>
         Guid.TryParse(id, out var guid) &&
-        guid != Guid.Parse("9a62eb82-fb92-4a65-83cb-73e090e46677");
+        guid != Guid.Parse(HomeInstaller.PackId);
     internal static void SetOrder(string[] ids)
     {
         if (ids.Any(id => !ValidManagedId(id)) || ids.Select(id =>
@@ -30,12 +30,12 @@ static class ResourcePacks
         if (order.Any(id => !ValidManagedId(id)) || order.Select(Guid.Parse).Distinct().Count() != order.Length)
             throw new InvalidDataException("Invalid pack order.");
         var output = (JsonArray)input.DeepClone();
-        // Keys are normalized through os, so any casing or brace form of a GUID in the game file
-        // matches its entry in the order.
-        var rank = order.Select((id, i) => (id, i)).ToDictionary(p => os(p.id), p => p.i, StringComparer.OrdinalIgnoreCase);
-        var managed = Enumerable.Range(0, output.Count).Where(i => rank.ContainsKey(os((string?)output[i]?["pack_id"])))
+        // Keys are normalized through CanonicalId, so any casing or brace form of a GUID in the
+        // game file matches its entry in the order.
+        var rank = order.Select((id, i) => (id, i)).ToDictionary(p => CanonicalId(p.id), p => p.i, StringComparer.OrdinalIgnoreCase);
+        var managed = Enumerable.Range(0, output.Count).Where(i => rank.ContainsKey(CanonicalId((string?)output[i]?["pack_id"])))
             .ToArray();
-        var sorted = managed.Select(i => output[i]!.DeepClone()).OrderBy(e => rank[os((string)e["pack_id"]!)]).ToArray();
+        var sorted = managed.Select(i => output[i]!.DeepClone()).OrderBy(e => rank[CanonicalId((string)e["pack_id"]!)]).ToArray();
         // Only entries named in the order are permuted, and only among the slots they already
         // hold; all other entries keep their positions. For example, [A, X, B] with order [B, A]
         // becomes [B, X, A].
@@ -78,12 +78,11 @@ static class ResourcePacks
             {
                 return null;
             }
-        }).Where(pack => pack != null && pack.Id !=
-            "9a62eb82-fb92-4a65-83cb-73e090e46677").Cast<ResourcePack>().ToArray();
+        }).Where(pack => pack != null && pack.Id != HomeInstaller.PackId).Cast<ResourcePack>().ToArray();
     }
 
     internal static Dictionary<string, bool> Changes() =>
-        File.Exists(Pending) ? JsonSerializer.Deserialize<Dictionary<string, bool>>(File.ReadAllText(Pending))
+        File.Exists(PendingFile) ? JsonSerializer.Deserialize<Dictionary<string, bool>>(File.ReadAllText(PendingFile))
             ?? new() : new();
 
     internal static void Set(string id, bool enabled)
@@ -93,7 +92,7 @@ static class ResourcePacks
         var changes = Changes();
         changes[Guid.Parse(id).ToString()] = enabled;
         Directory.CreateDirectory(Settings.Folder);
-        Atomic(Pending, JsonSerializer.Serialize(changes));
+        Atomic(PendingFile, JsonSerializer.Serialize(changes));
     }
 
     internal static JsonArray Rewrite(JsonArray original, IReadOnlyDictionary<string, bool> changes,
@@ -115,7 +114,7 @@ static class ResourcePacks
             // Every existing entry for the id is removed, including duplicates, before an enabled
             // pack is appended once at the end. The later Reorder places it.
             for (var i = result.Count - 1; i >= 0; i--)
-                if (string.Equals(os((string?)result[i]!["pack_id"]!), id, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(CanonicalId((string?)result[i]!["pack_id"]!), id, StringComparison.OrdinalIgnoreCase))
                     result.RemoveAt(i);
             if (pack != null) result.Add(new JsonObject { ["pack_id"] = id,
                 ["version"] = JsonSerializer.SerializeToNode(pack.Version) });
@@ -125,7 +124,7 @@ static class ResourcePacks
 
     internal static void Apply()
     {
-        if (!File.Exists(Pending) && !File.Exists(OrderFile)) return;
+        if (!File.Exists(PendingFile) && !File.Exists(OrderFile)) return;
         if (HomeInstaller.GameRunning()) throw new IOException("Close Minecraft to apply resource packs.");
         var changes = Changes();
         var packs = Installed();
@@ -149,7 +148,7 @@ static class ResourcePacks
         File.WriteAllText(Path.Combine(journal, "restore.json"),
             JsonSerializer.Serialize(targets.Select(target => new { file = target.file, previous = target.original }),
                 new JsonSerializerOptions { WriteIndented = true }));
-        var startingPending = new[] { Pending, OrderFile }.Where(File.Exists)
+        var startingPending = new[] { PendingFile, OrderFile }.Where(File.Exists)
             .ToDictionary(p => p, File.ReadAllText);
         var completed = new List<(string file, string? original)>();
         try
@@ -159,7 +158,7 @@ static class ResourcePacks
                 Atomic(target.file, target.rewritten);
                 completed.Add((target.file, target.original));
             }
-            File.Delete(Pending);
+            File.Delete(PendingFile);
             File.Delete(OrderFile);
         }
         catch (Exception primaryFailure)
@@ -255,7 +254,7 @@ static class ResourcePacks
                     throw new InvalidDataException("Pack entry is truncated.");
             }
             var pack = Read(stage);
-            if (pack.Id == "9a62eb82-fb92-4a65-83cb-73e090e46677")
+            if (pack.Id == HomeInstaller.PackId)
                 throw new IOException("Coastal's built-in pack cannot be replaced here.");
             // Folders whose manifests cannot be read are skipped here. They cannot block an
             // import.
@@ -289,5 +288,5 @@ static class ResourcePacks
     /// Turns any parseable GUID into the lowercase hyphenated form so it can be compared with
     /// stored ids. Other strings pass through unchanged, and null becomes "".
     /// </summary>
-    internal static string os(string id) => Guid.TryParse(id, out var g) ? g.ToString() : id ?? "";
+    internal static string CanonicalId(string id) => Guid.TryParse(id, out var g) ? g.ToString() : id ?? "";
 }
