@@ -182,7 +182,7 @@ sealed partial class Gameplay
         layout.Children.Add(body);
         var next = new Border
         {
-            Child = layout, Background = Ocean, CornerRadius = new CornerRadius(18), Padding = new Thickness(24),
+            Child = layout, Background = ThemeBackground, CornerRadius = new CornerRadius(18), Padding = new Thickness(24),
             BorderBrush = Brushes.White, BorderThickness = new Thickness(1), Effect = SoftShadow(),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
         };

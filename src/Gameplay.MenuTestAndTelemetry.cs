@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Interop;
@@ -58,18 +57,18 @@ public static int TestMenuInteractions()
     Check(window.widgets.ContainsKey("Script HUD"), "Script HUD was not registered.");
     window.QuickSwapMenu(); Layout(); Toggle("Enabled");
     Check(window.Profile.QuickSwapEnabled, "Quick swap switch failed.");
-    ((Selector)Descendants<ComboBox>(window.root).Take(2).ToArray()[0]).SelectedItem = 3;
+    Descendants<ComboBox>(window.root).Take(2).ToArray()[0].SelectedItem = 3;
     // Slot 3 maps to virtual key 51, the code for the digit key '3'.
     Check(window.Profile.QuickSwapSlotA == 3 && window.Profile.QuickSwapGameKeyA == 51, "Quick swap slot/key selection failed.");
-    foreach (var page2 in new[] { "Java chat", "Hotbar", "Potion icons" }) { window.AppearanceMenu(page2); Layout(); Check(Descendants<Button>(window.root).Any(b => (b.ToolTip as string)?.Contains(" is ") == true), "Appearance switch missing."); }
+    foreach (var section in new[] { "Java chat", "Hotbar", "Potion icons" }) { window.AppearanceMenu(section); Layout(); Check(Descendants<Button>(window.root).Any(b => (b.ToolTip as string)?.Contains(" is ") == true), "Appearance switch missing."); }
     window.AppearanceMenu("Hotbar"); Click("Java"); Check(window.Profile.HotbarStyle == "Java", "Java style did not save.");
     Click("Bedrock"); Check(window.Profile.HotbarStyle == "Bedrock", "Bedrock style did not restore.");
     // A fresh camera setting starts all three with enabling off, so each toggle below must turn
     // its feature on.
     window.Profile.Camera = new();
-    foreach (var cameraCheat in new[] { "Zoom", "Freelook", "Fullbright" }) {
-        window.CameraMenu(cameraCheat); Layout(); Toggle("Enabled");
-        Check(window.CameraEnabled(cameraCheat), cameraCheat + " could not be enabled.");
+    foreach (var feature in new[] { "Zoom", "Freelook", "Fullbright" }) {
+        window.CameraMenu(feature); Layout(); Toggle("Enabled");
+        Check(window.CameraEnabled(feature), feature + " could not be enabled.");
     }
     window.CameraMenu("Zoom"); Layout(); var zoomSliders = Descendants<Slider>(window.root).ToArray();
     Check(zoomSliders.Length == 4, "Zoom controls missing.");
@@ -98,7 +97,7 @@ public static int TestMenuInteractions()
     window.TickStopwatch(true, false, false, true); Check(window.ActiveStopwatch.IsRunning, "Movement did not start timer.");
     Click("Pause"); Check(!window.ActiveStopwatch.IsRunning, "Stopwatch did not pause.");
     Click("Reset"); Check(window.ActiveStopwatch.Elapsed == TimeSpan.Zero, "Stopwatch did not reset.");
-    ((Selector)Descendants<ComboBox>(window.root).First()).SelectedItem = "F7";
+    Descendants<ComboBox>(window.root).First().SelectedItem = "F7";
     // F7 is stored as virtual key 118.
     Check(window.Profile.StopwatchKey == 118, "Stopwatch binding did not save.");
     window.TickStopwatch(true, false, true, false); Check(window.ActiveStopwatch.Elapsed == TimeSpan.Zero && window.TimerArmed, "Reset key did not arm timer.");
@@ -132,10 +131,10 @@ public static int TestMenuInteractions()
     var controls = Descendants<ComboBox>(window.root).ToArray();
     // Six fixed shortcut rows, plus one row per widget and one per module preference.
     Check(controls.Length == 6 + window.Profile.Items.Count + window.Profile.ModulePreferences.Count, "Keybind manager controls missing.");
-    ((Selector)controls[0]).SelectedValue = KeyInterop.VirtualKeyFromKey(Key.F5);
+    controls[0].SelectedValue = KeyInterop.VirtualKeyFromKey(Key.F5);
     Check(window.Profile.StopwatchKey == KeyInterop.VirtualKeyFromKey(Key.F5), "Keybind manager did not update start key.");
     var previousReset = window.Profile.StopwatchResetKey;
-    ((Selector)controls[1]).SelectedValue = KeyInterop.VirtualKeyFromKey(Key.F5);
+    controls[1].SelectedValue = KeyInterop.VirtualKeyFromKey(Key.F5);
     // Choosing a key that another shortcut already uses must leave the previous binding unchanged.
     Check(window.Profile.StopwatchResetKey == previousReset, "Conflicting shortcut was accepted.");
     var moduleItem = window.Profile.Items["Memory"];

@@ -11,7 +11,7 @@ sealed partial class Gameplay
     private readonly KeyHolder quickSwapInput = new();
     private bool quickSwapKeyWasDown;
     /// <summary>The profile whose script stopped with an error; Save script clears it.</summary>
-    private HudProfile? scriptPaused;
+    private HudProfile? pausedScriptProfile;
     private static readonly (string Name, string Top, string Bottom)[] ThemePresets =
         [("Coastal", "#7EC8F8", "#91BECD"), ("Mint", "#AFE4D2", "#8CCFBA"), ("Sunrise", "#F3D8C8", "#E9B99F"), ("Lavender", "#D9D2F3", "#B8ACE0"), ("Sand", "#F1E3BF", "#D8C59A")];
 
@@ -25,7 +25,7 @@ sealed partial class Gameplay
         var keyA = ShortcutBox(false, () => Profile.QuickSwapGameKeyA, value => Profile.QuickSwapGameKeyA = value, status);
         var keyB = ShortcutBox(false, () => Profile.QuickSwapGameKeyB, value => Profile.QuickSwapGameKeyB = value, status);
         // Choosing a slot resets its game key to that slot's number key. The two slots must differ.
-        void Slot(ComboBox box, ComboBox key, Func<int> slot, Func<int> other, Action<int, int> set, Func<int> gameKey)
+        void Slot(ComboBox box, ComboBox keyBox, Func<int> slot, Func<int> other, Action<int, int> set, Func<int> gameKey)
         {
             box.SelectionChanged += (_, _) =>
             {
@@ -33,7 +33,7 @@ sealed partial class Gameplay
                 int previous = slot(), previousKey = gameKey();
                 if (chosen != other() && Keybinds.TryChange(Profile, () => set(chosen, QuickSwapKeys.ForSlot(chosen)), () => set(previous, previousKey)))
                 {
-                    Save(); status.Text = ""; key.SelectedItem = Keybinds.Name(gameKey());
+                    Save(); status.Text = ""; keyBox.SelectedItem = Keybinds.Name(gameKey());
                     return;
                 }
                 box.SelectedItem = previous;
@@ -79,7 +79,7 @@ sealed partial class Gameplay
             MinHeight = 120, MaxHeight = 220, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, FontFamily = new FontFamily("Consolas"),
             Padding = new(10), Margin = new(0, 0, 0, 8)
         };
-        var status = Copy(ReferenceEquals(scriptPaused, Profile) ? scriptText.Text : "", 13, subtle: true);
+        var status = Copy(ReferenceEquals(pausedScriptProfile, Profile) ? scriptText.Text : "", 13, subtle: true);
         page.Children.Add(Switch("Show Script HUD", Profile.Items["Script HUD"].Enabled, value => { Profile.Items["Script HUD"].Enabled = value; Save(); ApplyProfile(); }));
         page.Children.Add(editor);
         var actions = new WrapPanel();
@@ -87,7 +87,7 @@ sealed partial class Gameplay
         actions.Children.Add(SoftAction("Save script", () =>
         {
             // Saving also retries a script that stopped with an error.
-            Profile.HudScript = editor.Text; scriptPaused = null; scriptNext = 0; Save();
+            Profile.HudScript = editor.Text; pausedScriptProfile = null; scriptNext = 0; Save();
             status.Text = Profile.Items["Script HUD"].Enabled ? "Saved." : "Saved. Turn on Show Script HUD to run it.";
         }));
         page.Children.Add(actions);
@@ -110,10 +110,10 @@ sealed partial class Gameplay
             if (ReferenceEquals(scriptOwner, Profile))
             {
                 if (result.Error is null) scriptText.Text = result.Text;
-                else { scriptPaused = Profile; scriptText.Text = "Script paused · " + result.Error; }
+                else { pausedScriptProfile = Profile; scriptText.Text = "Script paused · " + result.Error; }
             }
         }
-        if (!playing || previewMode || scriptTask is not null || !ModuleEnabled("Script HUD") || ReferenceEquals(scriptPaused, Profile)) return;
+        if (!playing || previewMode || scriptTask is not null || !ModuleEnabled("Script HUD") || ReferenceEquals(pausedScriptProfile, Profile)) return;
         if (string.IsNullOrWhiteSpace(Profile.HudScript)) { scriptText.Text = "No script saved"; return; }
         // The script's game object is the latest world sample; without one there is nothing to read.
         if (worldState is null) { scriptText.Text = "Script HUD · waiting for game data"; return; }
@@ -132,7 +132,7 @@ sealed partial class Gameplay
         {
             var preset = ThemePresets.First(p => p.Name == name);
             Profile.ThemeTop = preset.Top; Profile.ThemeBottom = preset.Bottom; Save();
-            if (menu is not null) menu.Background = Ocean;
+            if (menu is not null) menu.Background = ThemeBackground;
         }));
         page.Children.Add(Switch("Menu animations", Profile.MenuAnimations, value => { Profile.MenuAnimations = value; Save(); }));
         page.Children.Add(Copy("The launcher picks up the theme the next time it refreshes.", 13, subtle: true));

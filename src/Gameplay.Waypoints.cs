@@ -47,12 +47,12 @@ sealed partial class Gameplay
         page.Children.Add(SoftAction("Use new group", () => UseGroup(newGroup.Text)));
 
         page.Children.Add(Copy("Name for the next waypoint (optional)", 14, subtle: false));
-        var name = new TextBox { MaxLength = 40, Padding = new(10), Margin = new(0, 0, 0, 4) };
-        page.Children.Add(name);
+        var nameBox = new TextBox { MaxLength = 40, Padding = new(10), Margin = new(0, 0, 0, 4) };
+        page.Children.Add(nameBox);
         page.Children.Add(SoftAction("Save current position", () =>
         {
             if (worldState is not { InWorld: true } world) { status.Text = "Join a world to save your position."; return; }
-            var label = name.Text.Trim();
+            var label = nameBox.Text.Trim();
             if (label.Length == 0) label = "Waypoint " + (Profile.Waypoints.Count(p => p.Group == Profile.WaypointGroup) + 1);
             AddWaypoint(new Waypoint { Name = label, Group = Profile.WaypointGroup, X = world.X, Y = world.Y, Z = world.Z, Dimension = world.Dimension });
         }));

@@ -48,7 +48,7 @@ sealed partial class Gameplay : Window
         // C# % keeps the sign of the left side, so the second +360 is needed. A yaw of -90 gives
         // (-90+360)%360 = 270°.
         compassText.Text=$"{WorldMetrics.Facing(world.Yaw)} · {(world.Yaw%360+360)%360:0}°";
-        altitudeText.Text=$"Altitude {world.Y:0.0}"; double? blocks=WorldMetrics.Speed(previous,world,seconds); speedText.Text=blocks is {} b?$"{b:0.0} blocks/s":"Speed · —";
+        altitudeText.Text=$"Altitude {world.Y:0.0}"; double? speed=WorldMetrics.Speed(previous,world,seconds); speedText.Text=speed is {} b?$"{b:0.0} blocks/s":"Speed · —";
         var inventory=world.Inventory;
         // Armor plus the held item are the items checked. The held slot is added only when the
         // index is inside the inventory.
@@ -65,10 +65,10 @@ sealed partial class Gameplay : Window
                 :string.Join("\n",lowGear.Select(i=>$"Low: {WorldMetrics.ItemName(i.Id)} · {i.MaxDurability-i.Damage} left"));
         }
         if(lowGear.Length!=0)durabilityText.Foreground=Brushes.OrangeRed;
-        var active=world.Effects;
-        if(active!=null) effectsText.Text=active.Length==0?"No active effects":string.Join("\n",active.Select(WorldMetrics.Effect));
-        var slots=world.Inventory; if(slots!=null) {
-            countersText.Text=WorldMetrics.Counters(slots); if(world.SelectedSlot>=0&&world.SelectedSlot<slots.Length) { var held=slots[world.SelectedSlot]; heldItemText.Text=held.Count>0?$"{WorldMetrics.ItemName(held.Id)} ×{held.Count}":"Empty hand"; if(WorldMetrics.Durability(held) is not null) heldItemText.Text+=$"\nDurability {held.MaxDurability-held.Damage}/{held.MaxDurability}"; }
+        var effects=world.Effects;
+        if(effects!=null) effectsText.Text=effects.Length==0?"No active effects":string.Join("\n",effects.Select(WorldMetrics.Effect));
+        if(inventory!=null) {
+            countersText.Text=WorldMetrics.Counters(inventory); if(world.SelectedSlot>=0&&world.SelectedSlot<inventory.Length) { var held=inventory[world.SelectedSlot]; heldItemText.Text=held.Count>0?$"{WorldMetrics.ItemName(held.Id)} ×{held.Count}":"Empty hand"; if(WorldMetrics.Durability(held) is not null) heldItemText.Text+=$"\nDurability {held.MaxDurability-held.Damage}/{held.MaxDurability}"; }
         }
     }
 
@@ -86,15 +86,15 @@ sealed partial class Gameplay : Window
         // index loop below can never go out of range.
         if(slots==null||slots.Length!=36){inventoryPanel.Children.Add(Label("Inventory unavailable",14));return;}
         // Slots 9–35 are drawn first and the hotbar (0–8) last, so the hotbar is the bottom row.
-        foreach(int value in Enumerable.Range(9,27).Concat(Enumerable.Range(0,9)))
+        foreach(int slot in Enumerable.Range(9,27).Concat(Enumerable.Range(0,9)))
         {
-            var item=slots[value];string name=item.Count>0?WorldMetrics.ItemName(item.Id):"";
+            var item=slots[slot];string name=item.Count>0?WorldMetrics.ItemName(item.Id):"";
             var tile=new StackPanel{VerticalAlignment=VerticalAlignment.Center};
             tile.Children.Add(new TextBlock{Text=name,FontSize=10,MaxWidth=60,TextTrimming=TextTrimming.CharacterEllipsis,Foreground=WidgetAccent("Inventory preview"),HorizontalAlignment=HorizontalAlignment.Center});
             tile.Children.Add(new TextBlock{Text=item.Count>0?item.Count.ToString():"·",FontSize=12,Foreground=WidgetAccent("Inventory preview"),HorizontalAlignment=HorizontalAlignment.Center});
             inventoryPanel.Children.Add(new Border{Width=66,Height=42,Margin=new Thickness(2),Padding=new Thickness(2),CornerRadius=new CornerRadius(4),
                 Background=new SolidColorBrush(Color.FromArgb(45,255,255,255)),
-                BorderBrush=value==worldState?.SelectedSlot?Brushes.White:Brushes.Transparent,BorderThickness=new Thickness(1),Child=tile,ToolTip=name});
+                BorderBrush=slot==worldState?.SelectedSlot?Brushes.White:Brushes.Transparent,BorderThickness=new Thickness(1),Child=tile,ToolTip=name});
         }
     }
     void KeybindMenu()
@@ -122,8 +122,7 @@ sealed partial class Gameplay : Window
         foreach(var item in Profile.ModulePreferences.OrderBy(p=>p.Key))Bind($"{item.Key} settings",item.Value.Keybind,v=>item.Value.Keybind=v);
         status.Text=string.Join("; ",Keybinds.Conflicts(Profile));page.Children.Add(status);
         page.Children.Add(Copy("Conflict checks cover Coastal shortcuts. Choose keys that also leave your Minecraft controls free.",12,true));
-        var scroll=new ScrollViewer{Content=page,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden};
-        ShowMenuPage(scroll,"Features");
+        ShowMenuPage(new ScrollViewer{Content=page,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden},"Features");
     }
 
     void OpenFeatureSettings(string name)
@@ -195,7 +194,7 @@ sealed partial class Gameplay : Window
         Setting("Render distance","gfx_viewdistance",("4 chunks","64"),("8 chunks","128"),("12 chunks","192"),("16 chunks","256"),("24 chunks","384"),("32 chunks","512"));
         Setting("Particle distance","gfx_particleviewdistance",("Minimum","0"),("Low","0.25"),("Medium","0.5"),("Full","1"));
         foreach(var(label,key)in new (string,string)[]{("Bubble particles","gfx_bubble_particles"),("Clouds","gfx_toggleclouds"),("Fancy skies","gfx_fancyskies"),("Smooth lighting","gfx_smoothlighting"),("Transparent leaves","gfx_transparentleaves"),("View bobbing","gfx_viewbobbing"),("Damage bobbing","gfx_damagebobbing"),("Menu animations","screen_animations"),("Auto Jump · keyboard/mouse","ctrl_autojump_mouse"),("Auto Jump · controller","ctrl_autojump_gamepad")})Setting(label,key,("On","1"),("Off","0"));
-        page.Children.Add(notice);var scroll=new ScrollViewer{Content=page,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden};ShowMenuPage(scroll,"Features");
+        page.Children.Add(notice);ShowMenuPage(new ScrollViewer{Content=page,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden},"Features");
     }
 
     bool ModuleEnabled(string name)=>PlayModes.Enabled(Profile,name);
