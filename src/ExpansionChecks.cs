@@ -42,9 +42,9 @@ internal static class ExpansionChecks
         Require(ModuleCatalog.All.Select(m => m.Name).Distinct().Count() == ModuleCatalog.All.Length, "Duplicate module names.");
         Require(ModuleCatalog.All.Where(m => m.IsHud).Select(m => m.Name).OrderBy(n => n).SequenceEqual(new HudProfile().Items.Keys.OrderBy(n => n)), "HUD registry and runtime differ.");
         Require(ModuleCatalog.Search("memory").Any(m => m.Name == "Memory") && ModuleCatalog.Search("working-set").Any(m => m.Name == "Memory"), "Module metadata search failed.");
-        var public_ = new HudProfile();
-        Require(public_.Items["Keystrokes"].X < .01 && public_.Items["Server ping"].Y > .9, "Public HUD arrangement missing.");
-        Require(public_.Items.Values.All(i => i.ImportedFont == null && i.Keybind == 0 && !i.Favorite), "Public defaults contain personal font paths or shortcuts.");
+        var defaults = new HudProfile();
+        Require(defaults.Items["Keystrokes"].X < .01 && defaults.Items["Server ping"].Y > .9, "Public HUD arrangement missing.");
+        Require(defaults.Items.Values.All(i => i.ImportedFont == null && i.Keybind == 0 && !i.Favorite), "Public defaults contain personal font paths or shortcuts.");
         var keys = new HudProfile { StopwatchKey = 0x75, StopwatchResetKey = 0x76, SprintToggleKey = 0x48 };
         var numpad = new HudProfile { StopwatchKey = 0x60, StopwatchResetKey = 0, SprintToggleKey = 0 };
         // Zero means unassigned. A numpad key and unassigned slots must survive normalization
@@ -137,7 +137,7 @@ internal static class ExpansionChecks
         using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         int port = ((IPEndPoint)server.Client.LocalEndPoint!).Port;
-        var firstClient = Task.Run(async () =>
+        var serverReply = Task.Run(async () =>
         {
             var input = await server.ReceiveAsync(cancel.Token);
             Require(input.Buffer.Length == 33 && input.Buffer[0] == 0x01, "Incorrect ping packet.");
@@ -153,7 +153,7 @@ internal static class ExpansionChecks
             pong[1] ^= 1; await server.SendAsync(pong, input.RemoteEndPoint, cancel.Token);
         });
         Require(BedrockQuery.Measure("127.0.0.1", port, cancel.Token).GetAwaiter().GetResult() > 0, "Missing real query timing.");
-        firstClient.GetAwaiter().GetResult();
+        serverReply.GetAwaiter().GetResult();
 
         string root = Path.Combine(Path.GetTempPath(), "coastal-feature-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
@@ -186,16 +186,16 @@ internal static class ExpansionChecks
             Require(JsonNode.DeepEquals(ResourcePacks.Rewrite(activated, new Dictionary<string, bool> { [packId] = false }, new[] { imported }), original), "Resource pack deactivation failed.");
             string second = Guid.NewGuid().ToString();
             var priority = new[] { new JsonObject { ["pack_id"] = packId, ["metadata"] = 7 }, new JsonObject { ["pack_id"] = "unmanaged", ["metadata"] = 9 }, new JsonObject { ["pack_id"] = second } };
-            var original2 = new JsonArray(priority);
+            var priorityList = new JsonArray(priority);
             // Managed packs swap among their own slots only. The unmanaged entry stays at index 1,
             // and metadata 7 moves with its pack to index 2.
-            var reordered = ResourcePacks.Reorder(original2, [second, packId]);
-            Require(reordered[0]!["pack_id"]!.GetValue<string>() == second && reordered[2]!["metadata"]!.GetValue<int>() == 7 && JsonNode.DeepEquals(reordered[1], original2[1]), "Pack priority damaged metadata or unmanaged positions.");
-            Require(original2[0]!["pack_id"]!.GetValue<string>() == packId, "Priority rewrite mutated its source.");
+            var reordered = ResourcePacks.Reorder(priorityList, [second, packId]);
+            Require(reordered[0]!["pack_id"]!.GetValue<string>() == second && reordered[2]!["metadata"]!.GetValue<int>() == 7 && JsonNode.DeepEquals(reordered[1], priorityList[1]), "Pack priority damaged metadata or unmanaged positions.");
+            Require(priorityList[0]!["pack_id"]!.GetValue<string>() == packId, "Priority rewrite mutated its source.");
             // Braced and undashed GUID text must pick out the same packs as the dashed form.
-            Require(JsonNode.DeepEquals(reordered, ResourcePacks.Reorder(original2, [Guid.Parse(second).ToString("B"), Guid.Parse(packId).ToString("N")])), "Equivalent GUID formats change pack priority.");
+            Require(JsonNode.DeepEquals(reordered, ResourcePacks.Reorder(priorityList, [Guid.Parse(second).ToString("B"), Guid.Parse(packId).ToString("N")])), "Equivalent GUID formats change pack priority.");
             bool duplicatedOrder = false;
-            try { ResourcePacks.Reorder(original2, [packId, packId]); } catch (InvalidDataException) { duplicatedOrder = true; }
+            try { ResourcePacks.Reorder(priorityList, [packId, packId]); } catch (InvalidDataException) { duplicatedOrder = true; }
             Require(duplicatedOrder, "Duplicate pack priority accepted.");
             var performance = new HudProfile(); PerformanceSettings.Preset(performance);
             Require(performance.Video["gfx_viewdistance"] == "128" && performance.Video["gfx_max_framerate"] == "0", "Performance preset missing settings.");
@@ -203,17 +203,17 @@ internal static class ExpansionChecks
             PerformanceSettings.Normalize(performance);
             // Unknown keys and non-numeric values are both dropped from imported video settings.
             Require(!performance.Video.ContainsKey("unknown_setting") && !performance.Video.ContainsKey("gfx_particleviewdistance"), "Unsafe imported video settings accepted.");
-            var minecraftAdded = new Dictionary<string, PerformanceSettings.ManagedValue>();
+            var journal = new Dictionary<string, PerformanceSettings.ManagedValue>();
             string vanilla = "gfx_vsync:1\r\ngfx_viewdistance:720\r\nunrelated:value\r\n";
-            string applied = PerformanceSettings.Rewrite(vanilla, performance.Video, minecraftAdded);
+            string applied = PerformanceSettings.Rewrite(vanilla, performance.Video, journal);
             Require(applied.Contains("gfx_vsync:0") && applied.Contains("gfx_viewdistance:128") && applied.Contains("unrelated:value"), "Performance settings rewrite failed.");
             // Restoring with no managed values must give back the exact original text, including
             // line endings, and must empty the record of replaced values.
-            Require(PerformanceSettings.Rewrite(applied, new(), minecraftAdded) == vanilla && minecraftAdded.Count == 0, "Minecraft settings were not restored exactly.");
+            Require(PerformanceSettings.Rewrite(applied, new(), journal) == vanilla && journal.Count == 0, "Minecraft settings were not restored exactly.");
             // The user changes the managed value after it was applied. Restore must keep 256
             // rather than put back the recorded 720.
-            applied = PerformanceSettings.Rewrite(vanilla, performance.Video, minecraftAdded).Replace("gfx_viewdistance:128", "gfx_viewdistance:256");
-            Require(PerformanceSettings.Rewrite(applied, new(), minecraftAdded).Contains("gfx_viewdistance:256"), "Restore overwrote a newer user setting.");
+            applied = PerformanceSettings.Rewrite(vanilla, performance.Video, journal).Replace("gfx_viewdistance:128", "gfx_viewdistance:256");
+            Require(PerformanceSettings.Rewrite(applied, new(), journal).Contains("gfx_viewdistance:256"), "Restore overwrote a newer user setting.");
             Require(JsonSerializer.Deserialize<HudProfile>(JsonSerializer.Serialize(performance))!.Video["gfx_viewdistance"] == "128", "Profile export lost performance settings.");
             string serverPath = Path.Combine(root, "servers.json");
             var savedServers = ServerStore.Load(serverPath);

@@ -243,12 +243,12 @@ internal sealed class GameTelemetry : IDisposable {
         try {
             long attribute = Component(registry, entity, "AttributesComponent", 80, 0x998710);
             if (attribute == 0) return null;
-            long begin = Pointer(attribute + 24), end = Pointer(attribute + 32), bytes = end - begin;
+            long begin = Pointer(attribute + 24), end = Pointer(attribute + 32), byteCount = end - begin;
             // Rows are 136 bytes, so this allows at most 256 rows. Names must be unique, and each
             // value must be finite and lie within its own min and max.
-            if (bytes is < 0 or > 34 * 1024 || bytes % 136 != 0) return null;
+            if (byteCount is < 0 or > 34 * 1024 || byteCount % 136 != 0) return null;
             var result = new List<AttributeEntry>(); var names = new HashSet<string>(StringComparer.Ordinal);
-            for (int n = 0; n < bytes / 136; n++) {
+            for (int n = 0; n < byteCount / 136; n++) {
                 long row = begin + n * 136, metadata = Pointer(row + 8); string name = Text(metadata + 16);
                 if (!name.StartsWith("minecraft:", StringComparison.Ordinal) || name.Length > 64 || !names.Add(name)) return null;
                 var values = Bytes(row + 116, 12); float min = BitConverter.ToSingle(values), max = BitConverter.ToSingle(values, 4), value = BitConverter.ToSingle(values, 8);
@@ -266,8 +266,8 @@ internal sealed class GameTelemetry : IDisposable {
         // Cleared first so that InspectInventory never sees a player from an earlier, failed read.
         observedPlayer = 0;
         try {
-            long stack = Pointer(image + 0x128C0F90); if (stack == 0) return null!;
-            long gameContext = Pointer(stack + 8), client = Pointer(gameContext + 280), shared = Pointer(client + 72);
+            long root = Pointer(image + 0x128C0F90); if (root == 0) return null!;
+            long gameContext = Pointer(root + 8), client = Pointer(gameContext + 280), shared = Pointer(client + 72);
             bool mouseCaptured = Bytes(shared + 504, 1)[0] == 1;
             long membership = Pointer(shared + 2512), players = Pointer(shared + 2520);
             // The player count must be between 1 and 16. The list walk is capped at 32 nodes in
@@ -284,16 +284,16 @@ internal sealed class GameTelemetry : IDisposable {
             // These 24 bytes act as a stamp. They are compared again after each read phase, and
             // any change discards the snapshot.
             var localPlayerStamp = Bytes(localPlayer + 616, 24);
-            long localEntity = BitConverter.ToInt64(localPlayerStamp); long localMotion = BitConverter.ToInt64(localPlayerStamp, 8); uint localId = BitConverter.ToUInt32(localPlayerStamp, 16);
-            if (localEntity == 0 || localMotion == 0 || (localId & 0x3FFFF) == 0x3FFFF || UInt(localMotion + 8) == 0)
+            long registry = BitConverter.ToInt64(localPlayerStamp); long context = BitConverter.ToInt64(localPlayerStamp, 8); uint localId = BitConverter.ToUInt32(localPlayerStamp, 16);
+            if (registry == 0 || context == 0 || (localId & 0x3FFFF) == 0x3FFFF || UInt(context + 8) == 0)
                 return new(false, mouseCaptured);
-            if (Packed(localEntity + 264, localId) == null) return new(false, mouseCaptured);
-            if (Packed(Pool(localEntity, 0xACB47B38), localId) == null) return new(false, mouseCaptured);
-            long transformPool = Pool(localEntity, 0x85B93800); var transformPacked = Packed(transformPool, localId);
-            if (transformPacked == null) return new(false, mouseCaptured);
-            long transformData = Pointer(Pointer(transformPool + 80) + (transformPacked.Value >> 7) * 8);
-            long transform = Pointer(transformData + (transformPacked.Value & 127) * 8); if (transform == 0) return new(false, mouseCaptured);
-            var position = Bytes(Pointer(transform + 584), 24); var rotation = Bytes(Pointer(transform + 592), 8);
+            if (Packed(registry + 264, localId) == null) return new(false, mouseCaptured);
+            if (Packed(Pool(registry, 0xACB47B38), localId) == null) return new(false, mouseCaptured);
+            long actorPool = Pool(registry, 0x85B93800); var actorPacked = Packed(actorPool, localId);
+            if (actorPacked == null) return new(false, mouseCaptured);
+            long actorData = Pointer(Pointer(actorPool + 80) + (actorPacked.Value >> 7) * 8);
+            long actor = Pointer(actorData + (actorPacked.Value & 127) * 8); if (actor == 0) return new(false, mouseCaptured);
+            var position = Bytes(Pointer(actor + 584), 24); var rotation = Bytes(Pointer(actor + 592), 8);
             // x and z are the midpoint of two stored values; for example, 10.2 and 10.8 give 10.5.
             // y uses only the first value.
             double x = (BitConverter.ToSingle(position, 0) + BitConverter.ToSingle(position, 12)) / 2.0;
@@ -305,13 +305,13 @@ internal sealed class GameTelemetry : IDisposable {
                 Pointer(shared + 2512) != membership) return null!;
             // Set only after the stamp check, so InspectInventory works from a player that was
             // read consistently.
-            observedPlayer = transform; observedRegistry = localEntity; observedEntity = localId;
-            var inventory = Inventory(transform); string dimension = "";
-            try { dimension = Text(Pointer(transform + 496) + 32); } catch (IOException) { }
+            observedPlayer = actor; observedRegistry = registry; observedEntity = localId;
+            var inventory = Inventory(actor); string dimension = "";
+            try { dimension = Text(Pointer(actor + 496) + 32); } catch (IOException) { }
             if (!Bytes(localPlayer + 616, 24).SequenceEqual(localPlayerStamp)) return null!;
-            var effects = Effects(localEntity, localId);
-            var armor = Armor(localEntity, localId);
-            var attributes = Attributes(localEntity, localId);
+            var effects = Effects(registry, localId);
+            var armor = Armor(registry, localId);
+            var attributes = Attributes(registry, localId);
             if (!Bytes(localPlayer + 616, 24).SequenceEqual(localPlayerStamp)) return null!;
             return new(true, mouseCaptured, x, y, z, pitch, yaw) {
                 Inventory = inventory.Items, SelectedSlot = inventory.Slot,

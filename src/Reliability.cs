@@ -34,11 +34,11 @@ internal static class Diagnostics
             string log = Path.Combine(Settings.Folder, "session-log.txt");
             // The named mutex serialises writers to the shared log across processes. An abandoned
             // mutex counts as acquired. After a 2 second wait the message is dropped.
-            using var shim = new Mutex(false, @"Local\CoastalSessionLog");
+            using var logMutex = new Mutex(false, @"Local\CoastalSessionLog");
             bool locked = false;
             try
             {
-                try { locked = shim.WaitOne(2000); }
+                try { locked = logMutex.WaitOne(2000); }
                 catch (AbandonedMutexException) { locked = true; }
                 if (!locked) return;
                 // Past 1,000,000 bytes the log shifts to .1 and .1 to .2, overwriting the old .2,
@@ -51,7 +51,7 @@ internal static class Diagnostics
                 // Messages are cut to 4096 characters before redaction.
                 File.AppendAllText(log, $"{DateTime.UtcNow:O} {Redact(message[..Math.Min(message.Length, 4096)])}{Environment.NewLine}");
             }
-            finally { if (locked) shim.ReleaseMutex(); }
+            finally { if (locked) logMutex.ReleaseMutex(); }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }

@@ -15,16 +15,16 @@ internal static class TelemetryChecks
     // Gives a pool one block whose data holds a zero 32-bit word at +4. The registry and every
     // component storage need this before they are read.
     void Pool(long pool){long block=m.Allocate(),data=m.Allocate(0x2000);m.P(pool+8,block);m.P(pool+0x10,block+8);m.P(block,data);m.U(data+4,0);}
-    long pool=m.Allocate(),queue=m.Allocate(),task=m.Allocate(),handler=m.Allocate(),flat=m.Allocate(),level=m.Allocate(),client=m.Allocate(),player=m.Allocate();
-    m.P(0x1128C0F90,pool);m.P(pool+8,queue);m.P(queue+0x118,task);m.P(task+0x48,handler);m.B(handler+0x1f8,1);m.P(handler+0x9d0,flat);m.P(handler+0x9d8,1);
-    m.P(flat+0x8,level);m.P(level+0x38,client);m.P(client,player);
-    m.P(player+0xf0,0x10659EDD0);m.P(client+0x1c8,handler);
+    long gameRoot=m.Allocate(),gameContext=m.Allocate(),client=m.Allocate(),shared=m.Allocate(),membership=m.Allocate(),playerNode=m.Allocate(),localPlayer=m.Allocate(),playerVtable=m.Allocate();
+    m.P(0x1128C0F90,gameRoot);m.P(gameRoot+8,gameContext);m.P(gameContext+0x118,client);m.P(client+0x48,shared);m.B(shared+0x1f8,1);m.P(shared+0x9d0,membership);m.P(shared+0x9d8,1);
+    m.P(membership+0x8,playerNode);m.P(playerNode+0x38,localPlayer);m.P(localPlayer,playerVtable);
+    m.P(playerVtable+0xf0,0x10659EDD0);m.P(localPlayer+0x1c8,shared);
     using var reader = new GameTelemetry(0x100000000, m.Read);
     // Before the registry and context exist, Read must still return a snapshot that is not in
     // world, rather than null.
     var s=reader.Read(); Check(s!=null&&!s.InWorld,"Menu reported a player.");
     long registry=m.Allocate(),context=m.Allocate();
-    m.P(client+0x268,registry);m.P(client+0x270,context);m.U(client+0x278,1);m.U(context+8,1);Pool(registry+0x108);
+    m.P(localPlayer+0x268,registry);m.P(localPlayer+0x270,context);m.U(localPlayer+0x278,1);m.U(context+8,1);Pool(registry+0x108);
     long buckets=m.Allocate(),entries=m.Allocate(),firstStorage=m.Allocate(),actorStorage=m.Allocate();
     m.P(registry+0x78,buckets);m.P(registry+0x80,buckets+64);m.P(registry+0x98,entries);m.P(registry+0xa0,entries+64);
     // All eight buckets start at -1 (empty). Bucket 0 then points at entry 0, which links to entry
@@ -116,11 +116,11 @@ internal static class TelemetryChecks
     s=reader.Read(); Check(s!=null&&!s.InWorld,"Cyclic component table did not terminate safely.");m.P(entries,1);m.U(entries+8,0xacb47b38);
     // reject expired or concurrently changed player context
     m.U(context+8,0);s=reader.Read();Check(s!=null&&!s.InWorld,"Expired player context accepted.");m.U(context+8,1);
-    // The second read of the context block changes client+0x278. Read must notice this and return
-    // null.
-    int reads=0;byte[] DifferentContext(long address,int len){var value=m.Read(address,len);if(address==client+0x268&&++reads==2)value[16]=2;return value;}
+    // The second read of the context block changes localPlayer+0x278. Read must notice this and
+    // return null.
+    int reads=0;byte[] DifferentContext(long address,int len){var value=m.Read(address,len);if(address==localPlayer+0x268&&++reads==2)value[16]=2;return value;}
     using (var changing=new GameTelemetry(0x100000000,DifferentContext)) Check(changing.Read()==null,"Changing player context accepted.");
-    m.P(client+0x1c8,0);
+    m.P(localPlayer+0x1c8,0);
     Check(reader.Read()==null,"Mismatched game owner accepted.");
     // A repeated Dispose must not throw.
     reader.Dispose();
