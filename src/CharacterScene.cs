@@ -17,7 +17,7 @@ internal sealed class CharacterScene : Viewport3D
     private readonly EventHandler renderFrame;
     private bool rendering;
     private readonly BitmapSource skin;
-    private double previousPose;
+    private double lastPoseSeconds;
     private double targetYaw, targetPitch;
     private readonly AxisAngleRotation3D headYaw = new(new Vector3D(0, 1, 0), 0);
     private readonly AxisAngleRotation3D headPitch = new(new Vector3D(1, 0, 0), 0);
@@ -86,7 +86,7 @@ internal sealed class CharacterScene : Viewport3D
         if (rendering) return;
         // Resetting the pose clock makes the first frame after a restart start from a near-zero
         // delta.
-        rendering = true; previousPose = elapsed.Elapsed.TotalSeconds;
+        rendering = true; lastPoseSeconds = elapsed.Elapsed.TotalSeconds;
         elapsed.Start(); CompositionTarget.Rendering += renderFrame;
     }
     public void Stop()
@@ -106,14 +106,12 @@ internal sealed class CharacterScene : Viewport3D
         // Clamped so that frames skipped while hidden cannot make the head jump, and a backwards
         // step gives no movement. At 60 frames per second delta is about 0.0167 and amount about
         // 0.15.
-        double delta = Math.Clamp(seconds - previousPose, 0, 0.05);
-        previousPose = seconds;
+        double delta = Math.Clamp(seconds - lastPoseSeconds, 0, 0.05);
+        lastPoseSeconds = seconds;
         // Exponential smoothing keeps the approach speed the same at any frame rate.
         double amount = 1 - Math.Exp(-rate * delta);
-        double targetYaw = yaw;
-        double targetPitch = pitch;
-        headYaw.Angle = smooth ? headYaw.Angle + (targetYaw - headYaw.Angle) * amount : targetYaw;
-        headPitch.Angle = smooth ? headPitch.Angle + (targetPitch - headPitch.Angle) * amount : targetPitch;
+        headYaw.Angle = smooth ? headYaw.Angle + (yaw - headYaw.Angle) * amount : yaw;
+        headPitch.Angle = smooth ? headPitch.Angle + (pitch - headPitch.Angle) * amount : pitch;
         // Sway is ±3 degrees with a period of about 5.7 seconds; the other arm is mirrored and
         // offset by 0.4 radians.
         leftArm.Angle = Math.Sin(seconds * 1.1) * 3;
@@ -173,15 +171,15 @@ internal sealed class CharacterScene : Viewport3D
         bgra.CopyPixels(pixels, w * 4, 0);
         // Each skin pixel becomes a 16×16 block so the brush stays blocky when stretched; an 8×8
         // face becomes 128×128.
-        int magnified = 16;
-        int magnifiedWidth = w * magnified;
-        int magnifiedHeight = h * magnified;
+        int magnification = 16;
+        int magnifiedWidth = w * magnification;
+        int magnifiedHeight = h * magnification;
         byte[] magnifiedPixels = new byte[magnifiedWidth * magnifiedHeight * 4];
         for (int y = 0; y < magnifiedHeight; y++)
         {
             for (int x = 0; x < magnifiedWidth; x++)
             {
-                Buffer.BlockCopy(pixels, ((y / magnified) * w + x / magnified) * 4, magnifiedPixels, (y * magnifiedWidth + x) * 4, 4);
+                Buffer.BlockCopy(pixels, ((y / magnification) * w + x / magnification) * 4, magnifiedPixels, (y * magnifiedWidth + x) * 4, 4);
             }
         }
         var magnifiedBitmap = BitmapSource.Create(magnifiedWidth, magnifiedHeight, 96, 96, PixelFormats.Bgra32, null, magnifiedPixels, magnifiedWidth * 4);

@@ -362,9 +362,9 @@ public partial class Launcher : Window
             window.character.Pose(frame * 0.25, Math.Sin(frame * .5) * 18, Math.Cos(frame * .5) * 8, false);
             var picture = new RenderTargetBitmap(1040, 690, 96, 96, PixelFormats.Pbgra32);
             picture.Render(root);
-            var pngFrame = new PngBitmapEncoder();
-            pngFrame.Frames.Add(BitmapFrame.Create(picture));
-            using (var pngFile = File.Create(Path.Combine(output, $"motion-{frame:D2}.png"))) pngFrame.Save(pngFile);
+            var pngEncoder = new PngBitmapEncoder();
+            pngEncoder.Frames.Add(BitmapFrame.Create(picture));
+            using (var pngFile = File.Create(Path.Combine(output, $"motion-{frame:D2}.png"))) pngEncoder.Save(pngFile);
             var metadata = new System.Windows.Media.Imaging.BitmapMetadata("gif");
             // GIF delay is in hundredths of a second: 15 gives 150 ms per frame, about 1.8 s per
             // loop.

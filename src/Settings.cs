@@ -310,10 +310,10 @@ sealed partial class FrameMonitor : IDisposable
         {
             // A header line only records which column holds the frame time and is not counted as a
             // sample.
-            int time = Array.FindIndex(fields, f => f.Equals("msBetweenPresents", StringComparison.OrdinalIgnoreCase));
-            if (time >= 0)
+            int headerColumn = Array.FindIndex(fields, f => f.Equals("msBetweenPresents", StringComparison.OrdinalIgnoreCase));
+            if (headerColumn >= 0)
             {
-                durationColumn = time;
+                durationColumn = headerColumn;
                 return;
             }
             // Rows before any header, and rows too short to reach the column, are ignored.
