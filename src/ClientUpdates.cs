@@ -18,12 +18,12 @@ internal static class ClientUpdates
 
     internal static async Task<ClientRelease?> Check(CancellationToken token)
     {
-        var feed = Web(new Uri(Settings.Load().UpdateFeed));
+        var feed = RequireHttp(new Uri(Settings.Load().UpdateFeed));
         var release = await Http.GetFromJsonAsync<ClientRelease>(feed, FeedOptions, token);
         if (release is not { Version: not null, Installer: not null, Sha256: not null }) throw new JsonException("The release feed is incomplete.");
         if (!Version.TryParse(release.Version, out var offered)) throw new FormatException("The release feed's version is not valid: " + release.Version);
         // A relative installer address is read against the feed's own address.
-        release = release with { Installer = Web(new Uri(feed, release.Installer)).AbsoluteUri };
+        release = release with { Installer = RequireHttp(new Uri(feed, release.Installer)).AbsoluteUri };
         return offered > typeof(ClientUpdates).Assembly.GetName().Version ? release : null;
     }
 
@@ -61,5 +61,5 @@ internal static class ClientUpdates
         throw new CryptographicException("The downloaded installer does not match the release's SHA-256.");
     }
 
-    static Uri Web(Uri address) => address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps ? address : throw new FormatException("Not an http or https address: " + address);
+    static Uri RequireHttp(Uri address) => address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps ? address : throw new FormatException("Not an http or https address: " + address);
 }

@@ -12,7 +12,7 @@ namespace Coastal;
 internal static class CrosshairPack
 {
     internal const string Texture = "textures/ui/coastal_crosshair";
-    private static readonly string[] Originals = ["hud_screen.json", "chat_screen.json"];
+    private static readonly string[] SavedFileNames = ["hud_screen.json", "chat_screen.json"];
 
     internal static void Prepare(string packRoot)
     {
@@ -21,7 +21,7 @@ internal static class CrosshairPack
         if (!File.Exists(saved))
         {
             var originals = new JsonObject();
-            foreach (var name in Originals)
+            foreach (var name in SavedFileNames)
             {
                 var path = Path.Combine(packRoot, "ui", name);
                 if (File.Exists(path))

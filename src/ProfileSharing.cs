@@ -61,7 +61,7 @@ internal static class ProfileSharing
         if (Encoding.UTF8.GetByteCount(json) > Limit) throw new InvalidDataException("Profile backup is too large.");
         var backup = JsonSerializer.Deserialize<ProfileBackup>(json) ?? throw new InvalidDataException("Invalid profile backup.");
         // Accepts only version 1 with 1 to 1000 profiles.
-        if (backup.Format != "Coastal profiles" || backup.Version != 1 || backup.Settings?.Profiles is not { Count: > 0 and <= 1000 } profiles) throw new InvalidDataException("Unsupported profile backup.");
+        if (backup.Format != "Coastal profiles" || backup.Version != 1 || backup.Settings?.Profiles is not { Count: > 0 and <= 1000 }) throw new InvalidDataException("Unsupported profile backup.");
         var settings = backup.Settings!;
         foreach (var (name, profile) in settings.Profiles)
         {

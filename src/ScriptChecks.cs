@@ -8,7 +8,7 @@ internal static class ScriptChecks {
   /// Returns 0 only when every check passes. The first failure throws with its message.
   /// </summary>
   internal static int Run() {
-    Ok(Source("return 'Height ' + Math.floor(game.Y) + ' · ' + game.Dimension;").Text
+    Ok(Evaluate("return 'Height ' + Math.floor(game.Y) + ' · ' + game.Dimension;").Text
        == "Height 64 · Overworld", "Snapshot calculation failed");
     // Each script must end in an Error, whether through a limit, a missing global or a rejected
     // result.
@@ -17,13 +17,13 @@ internal static class ScriptChecks {
       "return eval('1');", "return System.IO.File.ReadAllText('x');",
       "return require('fs');", "return fetch('https://example.com');",
       "return game.GetType();", "return importNamespace('System');"
-    }) Ok(Source(attack).Error is not null, "Forbidden or unbounded script succeeded: " + attack);
-    Ok(Source("return [typeof process,typeof fetch,typeof require,typeof System].join(',');").Text
+    }) Ok(Evaluate(attack).Error is not null, "Forbidden or unbounded script succeeded: " + attack);
+    Ok(Evaluate("return [typeof process,typeof fetch,typeof require,typeof System].join(',');").Text
        == "undefined,undefined,undefined,undefined", "Host capabilities leaked");
-    Ok(Source("return 'x'.repeat(513);").Error is not null, "Output limit missing");
+    Ok(Evaluate("return 'x'.repeat(513);").Error is not null, "Output limit missing");
     // A number is rejected even though it would print fine, because only strings are accepted as
     // output.
-    Ok(Source("return 4;").Error is not null, "Non-text output accepted");
+    Ok(Evaluate("return 4;").Error is not null, "Non-text output accepted");
     var state = new GameTelemetry.Snapshot(true, true, 1, 64, 3, 0, 0) { Dimension = "Overworld" };
     Ok(ScriptSandbox.Run("return 'Height ' + Math.floor(game.Y) + ' · ' + game.Dimension;", state)
       .GetAwaiter().GetResult().Text == "Height 64 · Overworld", "Worker IPC failed");
@@ -39,7 +39,7 @@ internal static class ScriptChecks {
   /// Runs in-process against a fixed snapshot with Y 64, so the worker and job limits are not
   /// involved.
   /// </summary>
-  internal static ScriptSandbox.Result Source(string source) =>
+  internal static ScriptSandbox.Result Evaluate(string source) =>
     ScriptSandbox.Evaluate(new ScriptSandbox.Request(source,
       "{\"Y\":64,\"Dimension\":\"Overworld\"}"));
 }

@@ -109,9 +109,9 @@ internal sealed class ServerPage : UserControl, IDisposable
     /// <summary>Keeps the text for redraws and shows it in the server's current row; a removed server keeps none.</summary>
     void ShowPing(SavedServer server, string text)
     {
-        if (!pingTexts.TryGetValue(server, out var row)) return;
+        if (!pingTexts.TryGetValue(server, out var pingText)) return;
         pings[server] = text;
-        row.Text = text;
+        pingText.Text = text;
     }
 
     async Task Join(SavedServer server)

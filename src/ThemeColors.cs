@@ -22,14 +22,14 @@ internal static class ThemeColors
     // #7EC8F8 gives (26.8 + 143.0 + 17.9)/255 ≈ 0.74, which is light. Below 0.55 the theme resets.
     return(.2126*c.R+.7152*c.G+.0722*c.B)/255>=.55;
   }
-  internal static bool Accent(string? value)=>value is "Coastal blue" or "White" or "Mint"||Valid(value);
+  internal static bool ValidAccent(string? value)=>value is "Coastal blue" or "White" or "Mint"||Valid(value);
   internal static void Normalize(HudProfile p)
   {
     if(!Light(p.ThemeTop))p.ThemeTop="#7EC8F8";
     if(!Light(p.ThemeBottom))p.ThemeBottom="#91BECD";
-    if(!Accent(p.Accent))p.Accent="Coastal blue";
-    if(p.CrosshairColor is not null&&!Accent(p.CrosshairColor))p.CrosshairColor=null;
-    foreach(var item in p.Items.Values)if(item is not null&&item.Accent is not null&&!Accent(item.Accent))item.Accent=null;
+    if(!ValidAccent(p.Accent))p.Accent="Coastal blue";
+    if(p.CrosshairColor is not null&&!ValidAccent(p.CrosshairColor))p.CrosshairColor=null;
+    foreach(var item in p.Items.Values)if(item is not null&&item.Accent is not null&&!ValidAccent(item.Accent))item.Accent=null;
     p.WatermarkText??="Coastal Client";
     if(p.WatermarkText.Length>64)p.WatermarkText=p.WatermarkText[..64];
   }
