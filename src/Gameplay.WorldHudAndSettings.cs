@@ -58,7 +58,7 @@ sealed partial class Gameplay : Window
         var lowGear=checkedItems.Where(i=>WorldMetrics.Durability(i) is {} value&&value<=Math.Clamp(Profile.DurabilityWarningPercent,1,50)).ToArray();
         // The durability line changes only when both armor and inventory are reported. Otherwise
         // it stays "—".
-        if(world.Armor!=null&&world.Inventory!=null)
+        if(world.Armor!=null&&inventory!=null)
         {
             durabilityText.Text=lowGear.Length==0
                 ?checkedItems.Any(i=>i.Count>0&&i.MaxDurability>0&&WorldMetrics.Durability(i) is null)?"Durability unavailable":"Gear durability OK"
